@@ -7,6 +7,7 @@ using KSS_Parameters.Interfaces;
 using System;
 using System.Linq;
 using SFPhysicalConnectionInfo = BrateLio.StreetFeatureEngineDomain.StreetFeature.PhysicalConnectionInfo;
+using Direction = JalroTix.Framework.Interactivity.Enums.Direction;
 
 namespace JalroTix.Framework.Interactivity.Core
 {
@@ -16,7 +17,7 @@ namespace JalroTix.Framework.Interactivity.Core
     /// </summary>
     internal static class Helper
     {
-        internal static Type GetValueType(PRMParameter param)
+        internal static Type GetValueType(this PRMParameter param)
         {
             // Order matters only if a parameter could match more than one check; the first match
             // wins.
@@ -51,7 +52,7 @@ namespace JalroTix.Framework.Interactivity.Core
         /// Returns the raw boxed value; null both for a null parameter and for a parameter whose
         /// value is null.
         /// </summary>
-        internal static object GetValue(PRMParameter param)
+        internal static object GetValue(this PRMParameter param)
         {
             if (param == null)
                 return null;
@@ -61,7 +62,7 @@ namespace JalroTix.Framework.Interactivity.Core
         /// Reports failure as false instead of throwing, so a wrong value type or a setter
         /// exception is not distinguishable from a null parameter.
         /// </summary>
-        internal static bool SetValue(PRMParameter param, object value)
+        internal static bool SetValue(this PRMParameter param, object value)
         {
             if (param == null)
                 return false;
@@ -75,7 +76,7 @@ namespace JalroTix.Framework.Interactivity.Core
             }
             return true;
         }
-        internal static PhysicalConnectionInfo ToPhysicalConnectionInfo(SFPhysicalConnectionInfo pci)
+        internal static PhysicalConnectionInfo ToPhysicalConnectionInfo(this SFPhysicalConnectionInfo pci)
         {
             if (pci == null)
                 throw new ArgumentNullException($"'{nameof(pci)}' cannot be null");

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Media.Media3D;
+using Direction = JalroTix.Framework.Interactivity.Enums.Direction;
 
 namespace JalroTix.Framework.Interactivity.Interfaces
 {

@@ -1,0 +1,9 @@
+namespace JalroTix.Framework.Interactivity.Interfaces
+{
+    /// <summary>
+    /// Represents a Cable feature
+    /// </summary>
+    public interface ICable : IPolyline
+    {
+    }
+}

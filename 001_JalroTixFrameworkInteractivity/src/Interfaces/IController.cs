@@ -1,0 +1,9 @@
+namespace JalroTix.Framework.Interactivity.Interfaces
+{
+    /// <summary>
+    /// Represents a Controller feature
+    /// </summary>
+    public interface IController : IFeature
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalroTix.Framework.Interactivity.Interfaces
+{
+    /// <summary>
+    /// Represents a DetectorLoop feature
+    /// </summary>
+    public interface IDetectorLoop : IFeature
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalroTix.Framework.Interactivity.Interfaces
+{
+    /// <summary>
+    /// Represents a Duct feature
+    /// </summary>
+    public interface IDuct : IPolyline
+    {
+    }
+}

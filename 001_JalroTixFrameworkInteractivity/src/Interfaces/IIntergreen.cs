@@ -1,0 +1,9 @@
+namespace JalroTix.Framework.Interactivity.Interfaces
+{
+    /// <summary>
+    /// Represents an Intergreen feature
+    /// </summary>
+    public interface IIntergreen : IFeature
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalroTix.Framework.Interactivity.Interfaces
+{
+    /// <summary>
+    /// Represents a LightingColumn feature
+    /// </summary>
+    public interface ILightingColumn : IFeature
+    {
+    }
+}

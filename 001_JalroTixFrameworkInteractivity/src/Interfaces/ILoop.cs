@@ -1,0 +1,9 @@
+namespace JalroTix.Framework.Interactivity.Interfaces
+{
+    /// <summary>
+    /// Represents a Loop feature
+    /// </summary>
+    public interface ILoop : IFeature
+    {
+    }
+}

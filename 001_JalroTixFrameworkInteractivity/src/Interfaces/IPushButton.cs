@@ -1,0 +1,9 @@
+namespace JalroTix.Framework.Interactivity.Interfaces
+{
+    /// <summary>
+    /// Represents a PushButton feature
+    /// </summary>
+    public interface IPushButton : IFeature
+    {
+    }
+}
