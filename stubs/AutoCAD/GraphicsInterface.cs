@@ -1,0 +1,20 @@
+// Stand-in for the AutoCAD .NET font descriptor (Autodesk.AutoCAD.GraphicsInterface.FontDescriptor).
+namespace Autodesk.AutoCAD.GraphicsInterface
+{
+    public struct FontDescriptor
+    {
+        public FontDescriptor(string typeface, bool bold, bool italic, int characterSet, int pitchAndFamily)
+        {
+            TypeFace = typeface;
+            Bold = bold;
+            Italic = italic;
+            CharacterSet = characterSet;
+            PitchAndFamily = pitchAndFamily;
+        }
+        public string TypeFace { get; }
+        public bool Bold { get; }
+        public bool Italic { get; }
+        public int CharacterSet { get; }
+        public int PitchAndFamily { get; }
+    }
+}
