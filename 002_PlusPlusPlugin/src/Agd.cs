@@ -18,7 +18,7 @@ namespace PlusPlusPlugin
         private readonly HeimdallVehicleDetectorType vehicleDetectorType;
         private readonly HeimdallAdditionalOptionVariant additionalOption;
 
-        public Agd(string type, Equipment agdEntity) : base(type, agdEntity)
+        public Agd(string type, JalroTix.Framework.Interactivity.Features.Equipment agdEntity) : base(type, agdEntity)
         {
             Name = KSProperties.GetProperty<string>(agdEntity, "NAME");
             vehicleDetectorType = (HeimdallVehicleDetectorType)KSProperties.GetProperty<int>(agdEntity, "BUTTON_TYPE");

@@ -436,7 +436,7 @@ namespace PlusPlusPlugin
             if (cic == null)
             {
                 var ex = new ArgumentException("Arm cannot be found for cabinet.", nameof(arm));
-                Logger.Error(ex, "Arm: {0}, Cabinet CICs: {1}", arm.ID, string.Join(",", Cics.SelectMany(c => c.Connections).ToArray()));
+                Logger.Error(ex, "Arm: {0}, Cabinet CICs: {1}", arm.ID, string.Join(",", Cics.SelectMany(c => c.Connections)));
                 throw ex;
             }
 

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using static PlusPlusPlugin.ProductReader;
 using JalroTix.Framework.Interactivity.Features;
 using NLog;
+using KSFeature = JalroTix.Framework.Interactivity.Features;
 
 namespace PlusPlusPlugin
 {
@@ -12,15 +13,15 @@ namespace PlusPlusPlugin
     /// </summary>
     public class CableStart : ConnectionPoint
     {
-        private Cable cableEntity;
+        private KSFeature.Cable cableEntity;
         private static Logger logger = LogManager.GetCurrentClassLogger();
 
-        public CableStart(Cable cableEntity, ConnectionPoint startingPoint = null) : base(startingPoint)
+        public CableStart(KSFeature.Cable cableEntity, ConnectionPoint startingPoint = null) : base(startingPoint)
         {
             this.cableEntity = cableEntity;
         }
 
-        public Cable CableEntity
+        public KSFeature.Cable CableEntity
         {
             get
             {

@@ -12,7 +12,7 @@ namespace PlusPlusPlugin
     {
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
-        public Detector(string type, Equipment detectorEntity) : base(type)
+        public Detector(string type, JalroTix.Framework.Interactivity.Features.Equipment detectorEntity) : base(type)
         {
             Orientation = KSProperties.GetProperty<double>(detectorEntity, "DETECTOR_ROTATION");
         }

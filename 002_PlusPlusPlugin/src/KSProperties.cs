@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using KSFeature = JalroTix.Framework.Interactivity.Features;
 
 namespace PlusPlusPlugin
 {
@@ -372,14 +373,14 @@ namespace PlusPlusPlugin
 
         #region Cable Arm property get and sets
 
-        internal static int GetArmVersion(Cable cable)
+        internal static int GetArmVersion(KSFeature.Cable cable)
         {
             TryGetValue(cable, KSProperties.Version, out int version);
 
             return version;
         }
 
-        internal static void SetArmVersion(Cable cable, int version)
+        internal static void SetArmVersion(KSFeature.Cable cable, int version)
         {
             // Cabinet property is a string type for some odd reason
             SetProperty<string>(cable, KSProperties.Version, version.ToString());
@@ -458,7 +459,7 @@ namespace PlusPlusPlugin
 
         #region Cable property get and sets
 
-        internal static int GetCableCabinetID(Cable cableEntity)
+        internal static int GetCableCabinetID(KSFeature.Cable cableEntity)
         {
             // The stored string is parsed by ChangeType. A missing or non-numeric ID reads as 0.
             TryGetValue(cableEntity, KSProperties.CabinetID, out int id);
@@ -466,44 +467,44 @@ namespace PlusPlusPlugin
             return id;
         }
 
-        internal static void SetCableCabinetID(Cable cableEntity, int cabinetID)
+        internal static void SetCableCabinetID(KSFeature.Cable cableEntity, int cabinetID)
         {
             // Cabinet property is a string type for some odd reason
             SetProperty<string>(cableEntity, KSProperties.CabinetID, cabinetID.ToString());
         }
 
-        internal static int GetCableCicID(Cable cableEntity)
+        internal static int GetCableCicID(KSFeature.Cable cableEntity)
         {
             TryGetValue(cableEntity, KSProperties.CicID, out int id);
 
             return id;
         }
 
-        internal static void SetCableCicID(Cable cableEntity, int cicID)
+        internal static void SetCableCicID(KSFeature.Cable cableEntity, int cicID)
         {
             // Cabinet property is a string type for some odd reason
             SetProperty<string>(cableEntity, KSProperties.CicID, cicID.ToString());
         }
 
-        internal static int GetCableCtbID(Cable cableEntity)
+        internal static int GetCableCtbID(KSFeature.Cable cableEntity)
         {
             TryGetValue(cableEntity, KSProperties.CtbID, out int id);
 
             return id;
         }
 
-        internal static void SetCableCtbID(Cable cableEntity, int ctbID)
+        internal static void SetCableCtbID(KSFeature.Cable cableEntity, int ctbID)
         {
             // Cabinet property is a string type for some odd reason
             SetProperty<string>(cableEntity, KSProperties.CtbID, ctbID.ToString());
         }
 
-        internal static string GetSpurredFromID(Cable cable)
+        internal static string GetSpurredFromID(KSFeature.Cable cable)
         {
             return GetProperty<string>(cable, KSProperties.SpurredFromNodeID);
         }
 
-        internal static void SetSpurredFromID(Cable cable, string nodeIdentifier)
+        internal static void SetSpurredFromID(KSFeature.Cable cable, string nodeIdentifier)
         {
             SetProperty<string>(cable, KSProperties.SpurredFromNodeID, nodeIdentifier);
         }

@@ -56,15 +56,15 @@ namespace PlusPlusPlugin
         /// Gets the Max Load of a CIC power bank.
         /// </summary>
         /// <param name="redundancy">True or False.</param>
-        /// <param name="lowPowerSpecial">True or False.</param>
-        /// <param name="checkCicMax">True to limit the value to the Max Load of the CIC.</param>
+        /// <param name="forHighPowerArm">True or False.</param>
+        /// <param name="forPowerCalculation">True to limit the value to the Max Load of the CIC.</param>
         /// <returns>Returns the Max Load available (A).</returns>
-        public double GetCicBankMaxCurrent(bool redundancy, bool lowPowerSpecial = false, bool checkCicMax = false)
+        public double GetCicBankMaxCurrent(bool redundancy, bool forHighPowerArm = false, bool forPowerCalculation = false)
         {
             double currentMaxValue = 0;
 
-            // The low-power special rating takes precedence over both redundancy and checkCicMax.
-            if (lowPowerSpecial)
+            // The low-power special rating takes precedence over both redundancy and forPowerCalculation.
+            if (forHighPowerArm)
             {
                 return ProductReader.CicPowerBank1LowPowerMaxCurrent;
             }
@@ -72,7 +72,7 @@ namespace PlusPlusPlugin
             if (redundancy)
             {
                 currentMaxValue = ProductReader.CicPowerBankMaxCurrent;
-                if (checkCicMax)
+                if (forPowerCalculation)
                 {
                     // Caps the bank rating at the whole CIC's redundant maximum, so a bank never
                     // reports more than its CIC can supply.

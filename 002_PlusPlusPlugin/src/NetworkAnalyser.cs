@@ -222,12 +222,11 @@ namespace PlusPlusPlugin
         {
             // Every smartloop node is created with the fixed name "SL1".
             var node = new Smartloop("SL1", smartloopEntity);
-            // A start at a pole takes POLENUMBER, and a start at a controller uses "0". Any other
-            // start feature leaves the pole number unset.
+            // A start at a pole takes its pole number, and a start at a controller uses "0". Any
+            // other start feature leaves the pole number unset.
             if (startFeature is FeaturePole)
             {
-                KSProperties.TryGetValue(startFeature as FeaturePole, "POLENUMBER", out string poleNumberStart);
-                node.SmartloopNode.PoleNumber = poleNumberStart;
+                node.SmartloopNode.PoleNumber = KSProperties.GetPoleNumber(startFeature);
             }
             else if (startFeature is Controller)
             {
@@ -408,7 +407,7 @@ namespace PlusPlusPlugin
 
                                 CheckDetectorNames(pole, node, ref detectorNames);
 
-                                if (node is RagNode && (node as RagNode).SolarCell == SolarCellOption.Fitted)
+                                if (node is RagNode && (node as RagNode).SolarCell == SolarCellState.Fitted)
                                 {
                                     count++;
                                     if (solarCellsOnPole == 0)
@@ -1916,7 +1915,7 @@ namespace PlusPlusPlugin
 
                         cabinet.TotalCableLength += distance;
                         Cable cableToStartPoint = new Cable(
-                            cabinet.CableType == CableType.Normal ? "Cable Plus+" : "Cable Plus+ Thin",
+                            cabinet.CableType == CableType.Standard ? "Cable Plus+" : "Cable Plus+ Thin",
                             startPoint,
                             pole,
                             distance);
@@ -2062,7 +2061,7 @@ namespace PlusPlusPlugin
 
                     cabinet.TotalCableLength += distance;
                     Cable cableToStartPoint = new Cable(
-                        cabinet.CableType == CableType.Normal ? "Cable Plus+" : "Cable Plus+ Thin",
+                        cabinet.CableType == CableType.Standard ? "Cable Plus+" : "Cable Plus+ Thin",
                         startPoint,
                         cableStart,
                         distance);

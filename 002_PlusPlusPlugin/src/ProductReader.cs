@@ -619,7 +619,7 @@ namespace PlusPlusPlugin
 
             // Equipment is matched on entityType here, and the first match wins if the list holds
             // duplicates.
-            Equipment product = this.productList.equipment.equipment.Where(s => s.entityType == entityType).FirstOrDefault();
+            Products.Equipment product = this.productList.equipment.equipment.Where(s => s.entityType == entityType).FirstOrDefault();
             if (product != null)
             {
                 // A found item with no part numbers gives an empty or partial list with a logged
@@ -844,7 +844,7 @@ namespace PlusPlusPlugin
         {
             double ret = 0.0;
 
-            Equipment product = this.productList.equipment.equipment.Where(s => s.entityType == entityType).FirstOrDefault();
+            Products.Equipment product = this.productList.equipment.equipment.Where(s => s.entityType == entityType).FirstOrDefault();
             if (product != null)
             {
                 // The private overload adds node, component and accessory power to the item's own
@@ -891,7 +891,7 @@ namespace PlusPlusPlugin
         {
             int ret = 0;
 
-            Equipment product = this.productList.equipment.equipment.Where(s => s.entityType == entityType).FirstOrDefault();
+            Products.Equipment product = this.productList.equipment.equipment.Where(s => s.entityType == entityType).FirstOrDefault();
             if (product != null)
             {
                 // An item with no nodes element counts as 0 nodes rather than an error.
@@ -915,12 +915,12 @@ namespace PlusPlusPlugin
         /// <returns>The part for a cable of 'entity type'.</returns>
         internal PartEntry GetCablePart(CableType type)
         {
-            // Any CableType other than default_cable maps to the thin cable.
-            string cableType = (type == CableType.default_cable ? CableTypeStandard : CableTypeThin);
+            // Any CableType other than Standard maps to the thin cable.
+            string cableType = (type == CableType.Standard ? CableTypeStandard : CableTypeThin);
 
             PartEntry ret;
 
-            Cable equipment = this.productList.cables.cable.Where(c => c.entityType == cableType).FirstOrDefault();
+            Products.Cable equipment = this.productList.cables.cable.Where(c => c.entityType == cableType).FirstOrDefault();
             if (equipment != null)
             {
                 ret = new PartEntry(equipment.productRef, equipment.partNumber, GetPartNumberDescription(equipment.partNumber));
@@ -944,7 +944,7 @@ namespace PlusPlusPlugin
         {
             double ret = 0.0;
 
-            Cable cable = this.productList.cables.cable.Where(c => c.entityType == cableType).FirstOrDefault();
+            Products.Cable cable = this.productList.cables.cable.Where(c => c.entityType == cableType).FirstOrDefault();
             if (cable != null)
             {
                 // A resistance of 0.0 is treated as not given and throws, so a cable cannot be
@@ -974,7 +974,7 @@ namespace PlusPlusPlugin
         /// </summary>
         /// <param name="equipment">The product to process.</param>
         /// <returns>The power for the product.</returns>
-        private double GetEquipmentPower(Equipment equipment)
+        private double GetEquipmentPower(Products.Equipment equipment)
         {
             // Total power is the item's own power plus each listed node's power, plus the full
             // recursive power of each component, plus each accessory's own power. For example, own
@@ -985,7 +985,7 @@ namespace PlusPlusPlugin
             {
                 foreach (string productRef in equipment.nodes.productRef)
                 {
-                    Node node = this.productList.nodes.node.Where(s => s.productRef == productRef).FirstOrDefault();
+                    Products.Node node = this.productList.nodes.node.Where(s => s.productRef == productRef).FirstOrDefault();
                     if (node != null)
                     {
                         if (node.power != 0.0)
@@ -1010,7 +1010,7 @@ namespace PlusPlusPlugin
                 {
                     // Components are matched by productRef, not by entityType. The first matching
                     // entry wins.
-                    Equipment comp = this.productList.equipment.equipment.Where(s => s.productRef == productRef).FirstOrDefault();
+                    Products.Equipment comp = this.productList.equipment.equipment.Where(s => s.productRef == productRef).FirstOrDefault();
                     if (comp != null)
                     {
                         // A component whose own power is 0 is skipped whole, so its nodes,
@@ -1063,7 +1063,7 @@ namespace PlusPlusPlugin
         /// <param name="equipment">The product to process.</param>
         /// <returns>The parts list for the product.</returns>
         private List<PartEntry> GetEquipmentParts(
-            Equipment equipment)
+            Products.Equipment equipment)
         {
             List<PartEntry> parts = new List<PartEntry>();
             PartEntry toAdd;
@@ -1088,7 +1088,7 @@ namespace PlusPlusPlugin
             {
                 foreach (string productRef in equipment.components.productRef)
                 {
-                    Equipment comp = this.productList.equipment.equipment.Where(s => s.productRef == productRef).FirstOrDefault();
+                    Products.Equipment comp = this.productList.equipment.equipment.Where(s => s.productRef == productRef).FirstOrDefault();
                     if (comp != null)
                     {
                         // A component with no partNumbers is skipped whole, so its own components

@@ -21,7 +21,7 @@ namespace PlusPlusPlugin
             LoopInputName3 = KSProperties.TryGetValue(FeatureEntity, "LOOP_3_NAME", out val) ? val : string.Empty;
             LoopInputName4 = KSProperties.TryGetValue(FeatureEntity, "LOOP_4_NAME", out val) ? val : string.Empty;
             // A missing pole number defaults to "0".
-            poleNumber = KSProperties.TryGetValue<string>(FeatureEntity, "POLENUMBER", out val) ? val : "0";
+            poleNumber = KSProperties.GetPoleNumber(FeatureEntity) ?? "0";
             spurredFrom = KSProperties.TryGetValue(FeatureEntity, "SPURRED_FROM", out val) ? val : string.Empty;
             NodeName = KSProperties.TryGetValue(FeatureEntity, "NAME", out val) ? val : string.Empty;
 

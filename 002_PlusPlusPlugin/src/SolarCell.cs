@@ -12,7 +12,7 @@ namespace PlusPlusPlugin
         public const string SolarCellTypeIdentifier = "PEC";
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
-        public SolarCell(Equipment solarCellEntity) : base(SolarCellTypeIdentifier, solarCellEntity)
+        public SolarCell(JalroTix.Framework.Interactivity.Features.Equipment solarCellEntity) : base(SolarCellTypeIdentifier, solarCellEntity)
         {
             logger.Debug("Created SolarCell object as type: {0} with orientation {1}.", SolarCellTypeIdentifier, Orientation);
         }

@@ -21,7 +21,7 @@ namespace PlusPlusPlugin
         /// Returns the index of the first cable vertex at the feature's base point, or -1 when no
         /// vertex matches.
         /// </summary>
-        public static int GetCableVertexOfFeature(Polyline cable, Feature feature)
+        public static int GetCableVertexOfFeature(this Polyline cable, Feature feature)
         {
             var vertx = -1;
             for (var i = 0; i < cable.Vertices.Length; i++)
