@@ -5,7 +5,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
 using Autodesk.AutoCAD.Runtime;
-using PlusPlusPlugin.Drawing;
 using JalroTix.Framework.Interactivity;
 using JalroTix.Framework.Interactivity.Core;
 using JalroTix.Framework.Interactivity.Features;
@@ -16,7 +15,6 @@ using System.IO;
 using System.Linq;
 using NLog;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using PlusPlusPlugin.Model;
 using System.ComponentModel;
 
 namespace PlusPlusPlugin
@@ -452,7 +450,7 @@ namespace PlusPlusPlugin
                             StatusBarHelper.WriteStatusBubble("Detector Signal Link", $"Signal head already has a detector assigned in input 2.", Autodesk.AutoCAD.Windows.IconType.Warning);
                         }
                     }
-                    else if(detectorType == "Kerbside det" || detectorType == "Kerside det -sml")
+                    else if(detectorType == "Kerbside det" || detectorType == "Kerbside det -sml")
                     {
                         if (String.IsNullOrWhiteSpace(KSProperties.GetProperty<string>(signal, "DETECTOR_INPUT_NAME_3")))
                         {
@@ -563,10 +561,10 @@ namespace PlusPlusPlugin
                 var selectedObject = interaction.GetAllFeatures(detectorHandles);
                 // Any Equipment feature passes this check. Its TYPE is only used later, to choose
                 // the input slot.
-                if (selectedObject.Count() == 1 && selectedObject.ElementAt(0) is Equipment)
+                if (selectedObject.Count() == 1 && selectedObject.ElementAt(0) is JalroTix.Framework.Interactivity.Features.Equipment)
                 {
                     logger.Debug("Found user selected detector.");
-                    detector = selectedObject.ElementAt(0) as Equipment;
+                    detector = selectedObject.ElementAt(0) as JalroTix.Framework.Interactivity.Features.Equipment;
                 }
                 else
                 {

@@ -402,7 +402,7 @@ namespace PlusPlusPlugin
             table.Cells[rowCounter - 2, 2].TextString = "Input 4";
             table.Cells[rowCounter - 2, 3].TextString = ragNode.DetectorInputName4;
 
-            if (ragNode.SolarCell == SolarCell.None)
+            if (ragNode.SolarCell == SolarCellState.Fitted)
             {
                 table.Cells[rowCounter - 1, 2].TextString = "Solar Cell";
                 table.Cells[rowCounter - 1, 3].TextString = ragNode.SolarCell.ToString();
