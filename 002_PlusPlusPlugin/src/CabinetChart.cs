@@ -342,8 +342,8 @@ namespace PlusPlusPlugin
                 table.Cells[rowIdx, columnIdx++].TextString = "N/A";
                 table.Cells[rowIdx, columnIdx++].TextString = "N/A";
             
-                //The 2 power bank columns are skipped on the return end of a ring, so advance 2 columns in the table.
-                columnIdx += 2;
+                //The arm load and the 2 power bank columns are skipped on the return end of a ring, so advance 3 columns in the table.
+                columnIdx += 3;
             }
             else if (cableStart.CumulativeVoltage > ProductReader.VoltageAtCtb)
             {
