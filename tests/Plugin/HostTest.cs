@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using AutoCADStandIn;
 using BrateLio.StreetFeatureEngineDomain.SFEngine;
@@ -33,11 +34,11 @@ namespace Tests.Plugin
         protected static void Licensed(bool marked)
         {
             var list = (List<string>)typeof(LicenceManager).GetField("authenticatedAssemblies", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            list.Remove(Plugin.FullName);
+            var names = new[] { Plugin.FullName, typeof(HostTest).Assembly.FullName };
+            list.RemoveAll(names.Contains);
             if (marked)
             {
-                list.Add(Plugin.FullName);
-                list.Add(typeof(HostTest).Assembly.FullName);
+                list.AddRange(names);
             }
         }
 
