@@ -248,8 +248,8 @@ namespace JalroTix.Framework.Interactivity
         {
             var features = new List<Feature>();
 
-            // A null or empty handle list returns an empty list without touching the engine.
-            if (handles != null && handles.Any())
+            // A null or empty handle list, or no open engine, returns an empty list.
+            if (handles != null && handles.Any() && StreetFeatureEngineManager.Instance.UserInterfaceCurrentEngine != null)
             {
                 var featureIds = GetFeaturesIds( handles );
                 // If no handle resolves to an id, the engine store is not scanned at all.

@@ -93,7 +93,7 @@ namespace PlusPlusPlugin
                 // Prompt the user to select a folder to save to if one hasn't already been provided.
                 if (outputDirectory == null)
                 {
-                    CommonOpenFileDialog folderPicker = new CommonOpenFileDialog
+                    using CommonOpenFileDialog folderPicker = new CommonOpenFileDialog
                     {
                         IsFolderPicker = true,
                         // Set the initial directory to the user's desktop, as a default. 
@@ -127,7 +127,7 @@ namespace PlusPlusPlugin
                 }
                 // An existing file of the same name is overwritten. With a build label the name
                 // becomes "<drawing>_<label>.csv".
-                using (StreamWriter outfile = new StreamWriter(string.Format(outputDirectory + @"\{0}.csv", fileName), false, Encoding.UTF8))
+                using (StreamWriter outfile = new StreamWriter(string.Format(@"{0}\{1}.csv", outputDirectory, fileName), false, Encoding.UTF8))
                 {
                     // The builder already ends with a line break, so WriteLine leaves an empty
                     // last line in the file.

@@ -574,11 +574,11 @@ namespace PlusPlusPlugin
                     }
 
                     //check that cabinet power supply can accomadate the number of CICS required (including expansion)
-                    if (processedCics.Sum(cic => cic.TotalLoad) > (expansionRequired ? 2 : 1) * LoadingUtility.Instance.GetCabinetMaxLoad(PowerRedundancy) && processedCics.Sum(cic => cic.TotalLoad) < 1 * LoadingUtility.Instance.GetCabinetMaxLoad(PowerRedundancy))
+                    if (processedCics.Sum(cic => cic.TotalLoad) > 1 * LoadingUtility.Instance.GetCabinetMaxLoad(PowerRedundancy) && processedCics.Sum(cic => cic.TotalLoad) <= 2 * LoadingUtility.Instance.GetCabinetMaxLoad(PowerRedundancy))
                     {
                         expansionRequired = true;
                     }
-                    else if (processedCics.Sum(cic => cic.TotalLoad) > 1 * LoadingUtility.Instance.GetCabinetMaxLoad(PowerRedundancy))
+                    else if (processedCics.Sum(cic => cic.TotalLoad) > 2 * LoadingUtility.Instance.GetCabinetMaxLoad(PowerRedundancy))
                     {
                         issueHandler.AddIssue("Cable Allocation", "The number of connections cannot be supported. The number of CICs required exceeds cabinet power provisions.", IssueLevel.InvalidNetwork, Logger);
                         cabinetCapacityExceeded = false;
@@ -672,11 +672,11 @@ namespace PlusPlusPlugin
                     switch (cic.CabinetIdentifier)
                     {
                         case CabinetIdentifier.Main:
-                            Cics.Add(cic);
+                            cics.Add(cic);
                             assignedCic = true;
                             break;
                         case CabinetIdentifier.Expansion:
-                            ExpansionCabinet.Cics.Add(cic);
+                            ExpansionCabinet.cics.Add(cic);
                             assignedCic = true;
                             break;
                     }
@@ -760,6 +760,7 @@ namespace PlusPlusPlugin
                                             if (!cicsAdded.Contains(additionalCic) && cic.TotalLoad + additionalCic.TotalLoad < LoadingUtility.Instance.GetCicMaxLoad(true) && cab.TryAdd(additionalCic))
                                             {
                                                 Logger.Debug("CIC {0} allocated to cabinet {1} to share power kit.", cic.ID, cab.Name);
+                                                additionalCic.Cabinet = cab;
                                                 cicsAdded.Add(additionalCic);
                                                 break;
                                             }

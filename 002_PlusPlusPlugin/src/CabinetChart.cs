@@ -228,12 +228,12 @@ namespace PlusPlusPlugin
                     logger.Debug("No CICs associated with {0} cabinet.", cab.Name);
             }
 
-            // Closes the last kit and bank ranges, which must span more than one row. With no
+            // Closes the last kit and bank ranges, which span at least one row. With no
             // arms, rowIdx - 1 is below the start, so the null kit and CIC are never read.
-            if ((rowIdx - 1 > powerKitLoadStart))
+            if ((rowIdx - 1 >= powerKitLoadStart))
                 powerKitLoadRowsAndSeverity.Add(new Tuple<int, int, LoadSeverity>(powerKitLoadStart, rowIdx - 1, currentPowerKit.LoadSeverity));
 
-            if ((rowIdx - 1 > powerBankLoadStart))
+            if ((rowIdx - 1 >= powerBankLoadStart))
                 powerBankLoadRowsAndSeverity.Add(new Tuple<int, int, LoadSeverity>(powerBankLoadStart, rowIdx - 1, currentCic.GetLoadSeverityOnPowerBank(lastBank)));
 
             // The layout is generated before StyleTable merges and colours cells.

@@ -45,7 +45,7 @@ namespace PlusPlusPlugin
                 // StartCable is virtual, so a subclass can change where the walk begins.
                 Cable cableToFollow = StartCable;
 
-                // The walk ends at an open cable end or at an Arm.
+                // The walk ends at an open cable end or at any point that is not a Pole, such as an Arm.
                 while (cableToFollow != null)
                 {
                     ConnectionPoint otherEnd = cableToFollow.OtherEnd(cp);
@@ -55,7 +55,7 @@ namespace PlusPlusPlugin
                     }
                     else
                     {
-                        if (otherEnd is Arm)
+                        if (!(otherEnd is Pole))
                         {
                             cableToFollow = null;
                         }

@@ -75,7 +75,7 @@ namespace PlusPlusPlugin
             {
                 // Reverse loading applies only off-spur and only when the arm runs in reverse.
                 // Spurs are always calculated forward.
-                if(this.Arm.CalculationDirection is CalculationDirection.Reverse && this.IsOnSpur == false)
+                if(this.Arm?.CalculationDirection is CalculationDirection.Reverse && this.IsOnSpur == false)
                 {
                         return LoadingReverse;
                 }
@@ -455,7 +455,7 @@ namespace PlusPlusPlugin
             
             ConnectionPoint next = downstreamCable != null ? downstreamCable.OtherEnd(pole) : null;
             // Reaching an Arm or a bare cable end means this is the end of the run, and the pole
-            // carries only its own current.
+            // carries only its own current and its spurs'.
             if (next != null && next is Arm == false)
             {
                 double nextCurrent = next.Loading.CumulativeCurrent;
@@ -466,16 +466,15 @@ namespace PlusPlusPlugin
                 // Downstream current must already be calculated. This holds because the walk goes
                 // from the far pole upstream.
                 loading.CumulativeCurrent = loading.CurrentRequiredForPole + nextCurrent;
-
-                foreach (Spur spur in pole.Spurs)
-                {
-                    loading.CumulativeCurrent += spur.CumulativeCurrent;
-                }
-
             }
             else
             {
                 loading.CumulativeCurrent = loading.CurrentRequiredForPole;
+            }
+
+            foreach (Spur spur in pole.Spurs)
+            {
+                loading.CumulativeCurrent += spur.CumulativeCurrent;
             }
             logger.Trace("Cumulative current at pole {0} including {1} spurs is {2:0.0000}A.", pole.ID, pole.Spurs.Count, loading.CumulativeCurrent);
             // Voltage drop is current times cable length times resistance, doubled. For example,

@@ -204,7 +204,7 @@ namespace PlusPlusPlugin
 
             ObjectId variableId = default;
             ObjectId actionId = default;
-            string circleDiam = circle.Diameter.ToString();
+            string circleDiam = circle.Diameter.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             // The variable must exist before the dependency below, because the dependency attaches
             // to its id.

@@ -27,7 +27,7 @@ namespace PlusPlusPlugin
             this.MinimumVolts = ProductReader.MinimumVoltsDefault;
             this.NumberOfNodes = ProductReader.Instance.GetEquipmentNumberOfNodes(entityType);
 
-            logger.Debug("Created Equipment object as type: {0}, desc: {1}, power: {2}, min volts: {3}, no. nodes: {4}, node type: {5}",
+            logger.Debug("Created Equipment object as type: {0}, power: {1}, min volts: {2}, no. nodes: {3}, node type: {4}",
                 this.EntityType, power, this.MinimumVolts, this.NumberOfNodes, this.NodeType);
 
             logger.Debug("Associated Parts:");

@@ -177,13 +177,19 @@ namespace PlusPlusPlugin
                     // Have to manually convert Boolean as Convert.ChangeType barfs on "true" string values
                     if (typeof(T) == typeof(bool))
                     {
-                        // An empty value reads as false. Any other string must be "true" or
-                        // "false", ignoring case, or Convert.ToBoolean throws FormatException.
-                        returnValue = (T)(object)Convert.ToBoolean(((object)property.Value).ToString().Equals(string.Empty) ? "false" : (object)property.Value);
-                        success = true;
+                        // An empty or null value reads as false. Any other string must be "true"
+                        // or "false", ignoring case, or this fails and returns default.
+                        try
+                        {
+                            returnValue = (T)(object)Convert.ToBoolean(string.Empty.Equals(property.Value) ? "false" : (object)property.Value);
+                            success = true;
+                        }
+                        catch (FormatException)
+                        {
+                        }
                         break;
                     }
-                    else if (((object)property.Value).GetType() == typeof(T))
+                    else if (property.Value?.GetType() == typeof(T))
                     {
                         // The stored runtime type must equal T exactly. For example, a number
                         // stored as a string reads as default for int.
@@ -207,8 +213,9 @@ namespace PlusPlusPlugin
         }
 
         /// <summary>
-        /// Writes only when the stored value already has type T, except USE_CUSTOM_DESCRIPTOR,
-        /// which is written whatever its current type. It commits only on a real change.
+        /// Writes only when the stored value is null or already has type T, except
+        /// USE_CUSTOM_DESCRIPTOR, which is written whatever its current type. It commits only on a
+        /// real change.
         /// </summary>
         public static void SetProperty<T>(Feature feature, string name, T value, [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0)
         {
@@ -219,14 +226,14 @@ namespace PlusPlusPlugin
             {
                 if (property.Name.Equals(name))
                 {
-                    if (((object)property.Value).GetType() != typeof(T) && name != UseCustomDescriptor)
+                    if (property.Value != null && property.Value.GetType() != typeof(T) && name != UseCustomDescriptor)
                         break;
 
                     success = true;
 
                     // The boxed Equals compares values, so writing an equal value neither changes
                     // the property nor commits.
-                    if (!((object)property.Value).Equals(value))
+                    if (!Equals(property.Value, value))
                     {
                         // Value changed - mark feature as dirty
                         property.Value = value;

@@ -14,8 +14,9 @@ namespace PlusPlusPlugin
         public double CurrentRequiredForPole { get; set; }
 
         /// <summary>
-        /// Never returns 0. When other has no positive voltage or current, this sorts after it. If
-        /// either voltage exceeds VoltageAtCtb the two compare by voltage, otherwise by current.
+        /// When other has no positive voltage or current, this sorts after it unless it has none
+        /// either. If either voltage exceeds VoltageAtCtb the two compare by voltage, otherwise by
+        /// current; equal values compare as 0.
         /// </summary>
         public int CompareTo(Loading other)
         {
@@ -23,21 +24,15 @@ namespace PlusPlusPlugin
             {
                 if (this.CumulativeVoltage > ProductReader.VoltageAtCtb || other.CumulativeVoltage > ProductReader.VoltageAtCtb)
                 {
-                    if (this.CumulativeVoltage <= other.CumulativeVoltage)
-                        return -1;
-                    else
-                        return 1;
+                    return this.CumulativeVoltage.CompareTo(other.CumulativeVoltage);
                 }
                 else
                 {
-                    if (this.CumulativeCurrent <= other.CumulativeCurrent)
-                        return -1;
-                    else
-                        return 1;
+                    return this.CumulativeCurrent.CompareTo(other.CumulativeCurrent);
                 }
             }
             else
-                return 1;
+                return (this.CumulativeVoltage > 0 || this.CumulativeCurrent > 0) ? 1 : 0;
         }
     }
 }

@@ -309,7 +309,7 @@ namespace PlusPlusPlugin
 
             foreach (Cabinet cabinet1 in cabinet.Cabinets)
             {
-                foreach (Cic cic in cabinet.Cics)
+                foreach (Cic cic in cabinet1.Cics)
                 {
                     foreach (Arm arm in cic.Connections)
                     {
@@ -485,7 +485,7 @@ namespace PlusPlusPlugin
 
             foreach (Cabinet cabinet1 in cabinet.Cabinets)
             {
-                foreach (Cic cic in cabinet.Cics)
+                foreach (Cic cic in cabinet1.Cics)
                 {
                     foreach (Arm arm in cic.Connections)
                     {
@@ -1108,13 +1108,13 @@ namespace PlusPlusPlugin
                 KSProperties.TryGetValue(signal, "NODE_NAME", out string nodeName);
                 var pCAT = KSProperties.GetFeatureType(signal);
 
-                // A name is required only for countdown products. Names of other signals are still
-                // collected for the duplicate check.
+                // A name is required only for countdown products. Names of other signals, where
+                // given, are still collected for the duplicate check.
                 if (string.IsNullOrEmpty(nodeName) && ProductReader.Instance.GetEquipmentType(pCAT) == "countdown")
                 {
                     issueHandler.AddIssue("PCAT Properties", string.Format("PCAT found on pole {0} without a name.", KSProperties.GetPoleNumber(signal)), IssueLevel.Required, logger);
                 }
-                else
+                else if (!string.IsNullOrEmpty(nodeName))
                 {
                     pCATNodeNames.Add(nodeName);
                     logger.Debug("PCAT Properties: PCAT Node name \"{0}\" is identified at pole: {1}.", nodeName, KSProperties.GetPoleNumber(signal));

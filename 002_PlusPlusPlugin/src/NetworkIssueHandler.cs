@@ -107,7 +107,7 @@ namespace PlusPlusPlugin
                         networkMessage = $"The network has been built at version {NetworkAnalyser.VersionToBuild} with warnings.";
                     }
 
-                    StatusBarHelper.WriteStatusBubble("Network Warnings", networkMessage, Autodesk.AutoCAD.Windows.IconType.Critical);
+                    StatusBarHelper.WriteStatusBubble("Network Warnings", networkMessage, Autodesk.AutoCAD.Windows.IconType.Warning);
                 }
                 else if (Checks == IssueLevel.Required)
                 {

@@ -86,12 +86,12 @@ namespace PlusPlusPlugin
 
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                bool firstRow = true;
                 foreach (var subCabinet in cabinet.Cabinets)
                 {
                     // Create the first sheet and table object for this cabinet.
                     Table table = CreateNodeSheet(db, tr, cabinet);
-                    foreach (Cic cic in cabinet.Cics)
+                    bool firstRow = true;
+                    foreach (Cic cic in subCabinet.Cics)
                     {
                         foreach (Arm arm in cic.Connections)
                         {

@@ -183,21 +183,21 @@ namespace PlusPlusPlugin
         }
 
         /// <summary>
-        /// Both slots must already hold a BoxSign, because only their Name is checked. A slot
-        /// counts as free while Name is empty. SetBoxSignPanel ignores a null panelName, so passing
-        /// null returns true yet leaves that slot free.
+        /// A slot counts as free while its BoxSign's Name is empty; an empty slot takes no panel.
+        /// SetBoxSignPanel ignores a null panelName, so passing null returns true yet leaves that
+        /// slot free.
         /// </summary>
         public bool TryAddBoxSignPanel(string panelName, out BoxSign boxSign, string entityType)
         {
             boxSign = null;
 
-            if (BoxSigns[0].Name == string.Empty)
+            if (BoxSigns[0]?.Name == string.Empty)
             {
                 BoxSigns[0].SetBoxSignPanel(panelName, entityType);
                 boxSign = BoxSigns[0];
                 return true;
             }
-            else if (BoxSigns[1].Name == string.Empty)
+            else if (BoxSigns[1]?.Name == string.Empty)
             {
                 BoxSigns[1].SetBoxSignPanel(panelName, entityType);
                 boxSign = BoxSigns[1];

@@ -235,7 +235,7 @@ namespace PlusPlusPlugin
                 zipFileName += string.Format("_{0}", cabinet.BuildAndVersionFileLabel);
             }
 
-            string siteLayoutOutputPath = string.Format(siteLayoutOutputDirectory + "\\{0}.zip", zipFileName);
+            string siteLayoutOutputPath = string.Format("{0}\\{1}.zip", siteLayoutOutputDirectory, zipFileName);
 
             // ZipFile.CreateFromDirectory throws if the destination file exists, so an older
             // package with the same name is removed first.
@@ -423,7 +423,7 @@ namespace PlusPlusPlugin
                     }
                     else
                     {
-                        logger.Error("Tried to generate Pdu node data for a combined earside {0} on pole {1} but no WaitPduNode object exists.", pole.ID);
+                        logger.Error("Tried to generate Pdu node data for a combined earside {0} on pole {1} but no WaitPduNode object exists.", equipment.EntityType, pole.ID);
                     }
                 }
                 else if (nearside.PduRequired)
@@ -434,7 +434,7 @@ namespace PlusPlusPlugin
                     }
                     else
                     {
-                        logger.Error("Tried to generate Pdu node data for a separated PDU nearside {0} on pole {1} but no Pdu object exists.", pole.ID);
+                        logger.Error("Tried to generate Pdu node data for a separated PDU nearside {0} on pole {1} but no Pdu object exists.", equipment.EntityType, pole.ID);
                     }
                 }
             }

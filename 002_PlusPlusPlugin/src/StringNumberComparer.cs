@@ -10,8 +10,8 @@ namespace PlusPlusPlugin
     public class StringNumberComparer : IComparer<string>
     {
         /// <summary>
-        /// Integers sort numerically and after any non-integer string. When x is not an integer the
-        /// result is always -1, whatever y holds.
+        /// Integers sort numerically and after any non-integer string. Two non-integer strings
+        /// compare ordinally.
         /// </summary>
         public int Compare(string x, string y)
         {
@@ -28,9 +28,13 @@ namespace PlusPlusPlugin
             {
                 return 1;
             }
-            else
+            else if (yIsNumeric)
             {
                 return -1;
+            }
+            else
+            {
+                return string.CompareOrdinal(x, y);
             }
         }
     }

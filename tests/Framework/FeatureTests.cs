@@ -45,8 +45,21 @@ namespace Tests.Framework
             Assert.Equal(new[] { "SITE_NAME", "ROTATION" }, controller.featureRef.Target.ChangedProperties);
             controller.GetLatestChanges();
             Assert.Equal("B2", Prop(controller, "SITE_NAME").Value);
-            // Documented: refreshing rebuilds the collection, which counts as a change.
-            Assert.True(controller.IsDirty);
+            Assert.False(controller.IsDirty);
+        }
+
+        [Fact]
+        public void GetLatestChangesTellsBoundViewsTheEditIsDiscarded()
+        {
+            var property = Prop(Get<Controller>(100), "SITE_NAME");
+            property.Value = "B2";
+            var raised = new List<string>();
+            property.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            property.GetLatestChanges();
+
+            Assert.Equal(("A1", false), (property.Value, property.IsDirty));
+            Assert.Equal(new[] { "Value", "IsDirty" }, raised);
         }
 
         [Fact]
@@ -127,6 +140,7 @@ namespace Tests.Framework
             Assert.True(detector.RemovePhysicalConnectionWithEquipment(pci => pci.ConnectionTag == "Feed"));
             Assert.False(signal.HasPhysicalConnectionWithEquipment(detector));
             Assert.False(signal.RemovePhysicalConnectionWithEquipment(detector));
+            Assert.Single(new HashSet<PhysicalConnectionInfo> { new PhysicalConnectionInfo("a", "Feed", 1, 2), new PhysicalConnectionInfo("a", "Feed", 1, 2) });
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace Tests.Framework
             StreetFeatureEngineManager.Instance.Close(Engine);
 
             Assert.Empty(Interaction.GetAllFeatures());
+            Assert.Empty(Interaction.GetAllFeatures(new long[] { 100 }));
             Assert.Null(Interaction.GetLastInsertedFeature());
             Assert.False(Interaction.TryReadTableStyles(out var styles));
             Assert.Null(styles);

@@ -228,7 +228,6 @@ namespace JalroTix.Framework.Interactivity.Core
                                 // access. This way it follows the live feature after a refresh
                                 // instead of holding a stale SFAttribute.
                                 string name = temp.Name;
-                                Guid[] mappingObject = new Guid[] { instance.RID };
                                 SFStreetFeature sf = this.featureRef.Target;
                                 // Returning null when the engine object is gone lets the Property
                                 // handle a dead feature itself instead of throwing here.
@@ -238,6 +237,9 @@ namespace JalroTix.Framework.Interactivity.Core
                                 }
                                 else
                                 {
+                                    // Read from the live feature: capturing instance here would hold
+                                    // the engine object strongly.
+                                    Guid[] mappingObject = new Guid[] { sf.RID };
                                     try
                                     {
                                         SFAttribute first = sf.RetrieveViewableAttributes()
@@ -266,7 +268,7 @@ namespace JalroTix.Framework.Interactivity.Core
                     {
                         string tag;
 
-                        parameter.TryGetFormattedBIMTag(instance, out tag);
+                        parameter.TryGetFormattedBIMTag(this.featureRef.Target, out tag);
 
                         return new { Name = tag, Obj = parameter };
                     })
@@ -315,13 +317,11 @@ namespace JalroTix.Framework.Interactivity.Core
                             },
                             temp.Name));
             // First call: build the collection and wire the dirty flag. Any later add or remove
-            // marks the feature dirty, including the Clear and Add calls made by refreshes.
+            // marks the feature dirty; a refresh clears the flag once it has rebuilt the list.
             if (this.properties == null)
             {
                 this.properties = new ObservableCollection<Property>(attributes.Concat(parameters));
-                // The handler is attached only once, but every refresh that goes through the else
-                // branch raises CollectionChanged, so isDirty becomes true after GetLatestChanges
-                // even with no user edits.
+                // The handler is attached only once.
                 this.properties.CollectionChanged += (s, e) => { this.isDirty = true; };
             }
             else
@@ -338,6 +338,7 @@ namespace JalroTix.Framework.Interactivity.Core
                 {
                     this.properties.Add(p);
                 }
+                this.isDirty = false;
             }
         }
         #endregion

@@ -31,8 +31,7 @@ namespace JalroTix.Framework.Interactivity.Core
             this.connectionDirection = connectionDirection;
         }
         /// <summary>
-        /// Equality only, with no matching GetHashCode override, so hash-based collections fall
-        /// back to reference hashing.
+        /// Equal when all five fields match; GetHashCode below hashes the same fields.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -59,6 +58,11 @@ namespace JalroTix.Framework.Interactivity.Core
             if (connectionDirection != info.ConnectionDirection)
                 return false;
             return true;
+        }
+
+        public override int GetHashCode()
+        {
+            return (connectedObjectId, connectionTag, connectedObjectsVertexIndex, vertexIndex, connectionDirection).GetHashCode();
         }
     }
 }

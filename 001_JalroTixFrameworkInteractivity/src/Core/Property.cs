@@ -74,19 +74,19 @@ namespace JalroTix.Framework.Interactivity.Core
                 var attr = instance as BrateLio.StreetFeatureEngineDomain.StreetFeature.SFAttribute;
                 if (attr != null)
                 {
-                    this.value = Helper.GetValue(attr.PRMContent);
+                    SetField(ref this.value, Helper.GetValue(attr.PRMContent), "Value");
                 }
                 else if (instance is KSS_Parameters.Parameters.PRMParameter)
                 {
                     var prm = instance as KSS_Parameters.Parameters.PRMParameter;
-                    this.value = Helper.GetValue(prm);
+                    SetField(ref this.value, Helper.GetValue(prm), "Value");
                 }
             }
             catch
             {
                 throw new InvalidOperationException("Property cannot be retrieved");
             }
-            isDirty = false;
+            IsDirty = false;
         }
 
 

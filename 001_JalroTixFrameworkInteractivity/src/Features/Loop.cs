@@ -144,12 +144,16 @@ namespace JalroTix.Framework.Interactivity.Features
                 throw new ArgumentNullException("Instance is null");
             }
 
-            // When louvres are now null, the fields are not reset and keep the values from the
-            // previous read.
+            // When louvres are now null, the fields are reset as a new wrapper would have them.
             if (target is SFSignal sfSignal && sfSignal.Louvres != null)
             {
                 numberOfLouvres = sfSignal.Louvres.ActiveConnections.Count;
                 louvreType = sfSignal.GetLouvreType(sfSignal.Louvres.ActiveConnections.AllConnections.FirstOrDefault());
+            }
+            else
+            {
+                numberOfLouvres = 0;
+                louvreType = "";
             }
         }
 
