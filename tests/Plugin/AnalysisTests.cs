@@ -142,5 +142,55 @@ namespace Tests.Plugin
             Assert.Throws<MissingProductDataException>(() => Analyse());
             Assert.Empty(Host.Bubbles);
         }
+
+        [Fact]
+        public void ABoxSignOnAHeadWithoutSlotsEscapesAnalyse()
+        {
+            F(120).Properties.Add(new Property("BOX_SIGN_1", "Box sign 1", "AO"));
+
+            Assert.Throws<BoxSignAllocationException>(() => Analyse());
+        }
+
+        [Fact]
+        public void PropertyHelpersGiveDefaultsForNullAndUnreadableValues()
+        {
+            var pole = F(103);
+            var height = pole.Properties.Single(p => p.Name == "POLE_HEIGHT");
+            height.Value = null;
+            Assert.Equal((0d, false), (KSProperties.GetProperty<double>(pole, "POLE_HEIGHT"), KSProperties.GetProperty<bool>(pole, "POLE_HEIGHT")));
+            height.Value = "maybe";
+            Assert.False(KSProperties.GetProperty<bool>(pole, "POLE_HEIGHT"));
+
+            height.Value = null;
+            KSProperties.SetProperty(pole, "POLE_HEIGHT", 5.0);
+            Assert.Equal(5.0, KSProperties.GetProperty<double>(F(103), "POLE_HEIGHT"));
+        }
+
+        [Fact]
+        public void ComparersAreConsistent()
+        {
+            var loading = new Loading { CumulativeVoltage = 30, CumulativeCurrent = 2 };
+            Assert.Equal(0, loading.CompareTo(new Loading { CumulativeVoltage = 30, CumulativeCurrent = 2 }));
+            Assert.Equal(0, new Loading().CompareTo(new Loading()));
+
+            var ids = new List<string> { "b", "10", "a", "2", "b" };
+            ids.Sort(new StringNumberComparer());
+            Assert.Equal(new[] { "a", "b", "b", "2", "10" }, ids);
+        }
+    }
+
+    /// <summary>A spur off the last pole of an arm (data/lastspur.json).</summary>
+    public class LastPoleSpurTests : HostTest
+    {
+        public LastPoleSpurTests() : base("lastspur.json") { Host.Output = new StringWriter(); }
+
+        [Fact]
+        public void TheArmCarriesTheSpurOffItsLastPole()
+        {
+            var arm = new NetworkAnalyser().Analyse((Controller)new Interaction().GetAllFeatures(new long[] { 100 }).Single(), 0).Connections.Single();
+
+            Assert.Equal(new[] { "1", "2" }, arm.AllPoles.Select(p => p.ID));
+            Assert.Equal(arm.AllPoles.Sum(p => p.CurrentRequired), arm.CumulativeCurrent, 6);
+        }
     }
 }
