@@ -673,10 +673,12 @@ namespace PlusPlusPlugin
                     {
                         case CabinetIdentifier.Main:
                             cics.Add(cic);
+                            cic.Cabinet = this;
                             assignedCic = true;
                             break;
                         case CabinetIdentifier.Expansion:
                             ExpansionCabinet.cics.Add(cic);
+                            cic.Cabinet = ExpansionCabinet;
                             assignedCic = true;
                             break;
                     }
