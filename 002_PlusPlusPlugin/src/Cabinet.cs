@@ -480,6 +480,8 @@ namespace PlusPlusPlugin
                         .AddVersionedArm(arm);
                 }
                 Logger.Debug("Populated {0} CICs with versioned connections.", existingCicCount);
+                // A CIC versioned into the expansion cabinet keeps the expansion.
+                expansionRequired = processedCics.Any(c => c.CabinetIdentifier == CabinetIdentifier.Expansion);
 
                 // Starting at the versioned count means the first pass adds no new CICs and tries
                 // to fit the unversioned arms into the versioned ones.
