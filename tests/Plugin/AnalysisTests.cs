@@ -19,7 +19,6 @@ namespace Tests.Plugin
 
         public AnalysisTests() : base("SampleDrawing.json") { Host.Output = output; }
 
-        private static Feature F(long handle) => new Interaction().GetAllFeatures(new[] { handle }).Single();
 
         private static void Set(long handle, string tag, object value)
         {
@@ -28,12 +27,6 @@ namespace Tests.Plugin
             feature.Commit();
         }
 
-        private static string Get(long handle, string tag)
-        {
-            var feature = F(handle);
-            feature.GetLatestChanges();
-            return (string)feature.Properties.Single(p => p.Name == tag).Value;
-        }
 
         private static Cabinet Analyse(int version = 0) => new NetworkAnalyser().Analyse((Controller)F(100), version);
 
@@ -187,7 +180,7 @@ namespace Tests.Plugin
         [Fact]
         public void TheArmCarriesTheSpurOffItsLastPole()
         {
-            var arm = new NetworkAnalyser().Analyse((Controller)new Interaction().GetAllFeatures(new long[] { 100 }).Single(), 0).Connections.Single();
+            var arm = new NetworkAnalyser().Analyse((Controller)F(100), 0).Connections.Single();
 
             Assert.Equal(new[] { "1", "2" }, arm.AllPoles.Select(p => p.ID));
             Assert.Equal(arm.AllPoles.Sum(p => p.CurrentRequired), arm.CumulativeCurrent, 6);

@@ -11,9 +11,7 @@ namespace Tests.Plugin
 
         private static string Input(int signal, int n)
         {
-            var feature = new Interaction().GetAllFeatures(new long[] { signal }).Single();
-            feature.GetLatestChanges();
-            return (string)feature.Properties.Single(p => p.Name == "DETECTOR_INPUT_NAME_" + n).Value;
+            return Get(signal, "DETECTOR_INPUT_NAME_" + n);
         }
 
         private static string LastBubble => AutoCADStandIn.Host.Bubbles.Last().Title + ": " + AutoCADStandIn.Host.Bubbles.Last().Text;

@@ -74,7 +74,7 @@ namespace Tests.Plugin
         {
             Assert.Contains("Pole { Id: '", Run("TestAddHasRemovePhysicalConnection", "203 205"));
             var pole = new Interaction().GetAllFeatures<Pole>(new long[] { 203 }).Single();
-            Assert.True(pole.HasPhysicalConnectionWithEquipment(new Interaction().GetAllFeatures(new long[] { 205 }).Single()));
+            Assert.True(pole.HasPhysicalConnectionWithEquipment(F(205)));
         }
 
         [Fact]
@@ -89,9 +89,7 @@ namespace Tests.Plugin
             var output = Run("TestSetProperty", "200 202");
             Assert.Contains("Value of the Property 'SITE_NAME' before changing: 'Demo'", output);
             Assert.Contains("Could not find a Property with a value of type System.String", output);
-            var controller = new Interaction().GetAllFeatures(new long[] { 200 }).Single();
-            controller.GetLatestChanges();
-            var value = (string)controller.Properties.Single(p => p.Name == "SITE_NAME").Value;
+            var value = Get(200, "SITE_NAME");
             Assert.Contains($"after changing: '{value}'", output);
             Assert.NotEqual("Demo", value);
         }

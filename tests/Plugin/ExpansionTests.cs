@@ -17,38 +17,33 @@ namespace Tests.Plugin
     public class ExpansionTests : HostTest
     {
         private static readonly string Drawing = Write();
-        private readonly StringWriter output = new StringWriter();
-
-        public ExpansionTests() : base(Drawing) { Host.Output = output; }
+        public ExpansionTests() : base(Drawing) { Host.Output = new StringWriter(); }
 
         private static object P(string tag, object value, string type = "string") => new { tag, value, type };
 
         private static string Write()
         {
             var f = new List<object>();
-            int pole = 0;
-            const int ctrl = 100;
-            double x = ctrl * 10 - 1000;
             var arms = Enumerable.Repeat((30, 60), 2).Concat(Enumerable.Repeat((4, 10), 8)).ToList();
-            f.Add(new { kind = "SFController", alias = "P+ Controller", handle = ctrl - 1, basePoint = new[] { x, -5, 0 } });
-            var conns = new List<object> { new { to = ctrl - 1, at = new[] { x, 0, 0 } } };
-            for (int i = 0; i < arms.Count; i++, pole++)
+            f.Add(new { kind = "SFController", alias = "P+ Controller", handle = 99, basePoint = new[] { 0d, -5, 0 } });
+            var conns = new List<object> { new { to = 99, at = new[] { 0d, 0, 0 } } };
+            for (int i = 0; i < arms.Count; i++)
             {
-                int b = ctrl * 100 + 100 * i, n = arms[i].Item1;
+                int b = 10000 + 100 * i, n = arms[i].Item1;
                 double a = i * 2 * Math.PI / arms.Count;
-                var end = new[] { x + Math.Round(arms[i].Item2 * Math.Cos(a), 3), Math.Round(arms[i].Item2 * Math.Sin(a), 3), 0 };
-                var verts = new[] { new[] { x, 0, 0 }, end };
+                var end = new[] { Math.Round(arms[i].Item2 * Math.Cos(a), 3), Math.Round(arms[i].Item2 * Math.Sin(a), 3), 0 };
+                var verts = new[] { new[] { 0d, 0, 0 }, end };
                 conns.Add(new { to = b, at = verts[0] });
                 f.Add(new { kind = "SFDucting", alias = "Duct", handle = b, vertices = verts, connections = new[] { new { to = b + 1, at = verts[0] }, new { to = b + 2, at = end } } });
                 f.Add(new { kind = "SFCabling", alias = "Cable Plus", handle = b + 1, vertices = verts, physical = new[] { new { to = b + 2, vertex = 1 } },
                     properties = new[] { P("VERSION", ""), P("CABINET_ID", ""), P("CIC_ID", ""), P("CTB_ID", ""), P("PASSIVELY_SAFE", false, "bool"), P("USE_CUSTOM_DESCRIPTOR", "UseDefaultNameOnly", "enum") } });
-                f.Add(new { kind = "SFPole", alias = "Pole", handle = b + 2, basePoint = end, properties = new[] { P("POLE_NUMBER", $"{pole + 1}", "attribute"), P("POLE_HEIGHT", 4.0, "double") },
+                f.Add(new { kind = "SFPole", alias = "Pole", handle = b + 2, basePoint = end, properties = new[] { P("POLE_NUMBER", $"{i + 1}", "attribute"), P("POLE_HEIGHT", 4.0, "double") },
                     connections = Enumerable.Range(b + 10, n).Select(h => new { to = h, at = end }) });
                 f.AddRange(Enumerable.Range(b + 10, n).Select(h => new { kind = "SFSignal", alias = "Signal head", handle = h, basePoint = end, properties = new[] {
                     P("TYPE", "073"), P("PHASE", "A"), P("NODE_NAME", $"N{h}"), P("NODE_ID", ""), P("VERSION", ""), P("ROTATION", 0.0, "double"), P("BACKING_BOARDS", false, "bool"),
                     P("HOOD_TYPE", 0, "int"), P("IS_SECONDARY_HEAD", false, "bool"), P("SOLAR_CELL", "Not_Fitted"), P("DETECTOR_INPUT_NAME_1", $"D{h}") } }));
             }
-            f.Add(new { kind = "SFController", alias = "P+ Controller", handle = ctrl, basePoint = new[] { x, 0, 0 }, connections = conns, properties = new[] {
+            f.Add(new { kind = "SFController", alias = "P+ Controller", handle = 100, basePoint = new[] { 0d, 0, 0 }, connections = conns, properties = new[] {
                 P("SITE_NAME", "Big Junction"), P("AUTHOR_NAME", "A. Designer"), P("REVISION_NUMBER", "A"), P("VERSION", ""), P("USED_NODE_IDENTIFIERS", ""), P("COLOUR", "Grey"), P("CABLE_TYPE", "2.5mm"),
                 P("STOOL", 0, "int"), P("LIGHTNING_PROTECTION", false, "bool"), P("PASSIVE_SAFETY_RELAY", false, "bool"), P("MIMIC_BOARD_ATTACHED", "No"), P("PP_LOGGING", "Disabled") } });
             var path = Path.Combine(Path.GetTempPath(), "PlusPlusExpansion.json");
@@ -56,14 +51,7 @@ namespace Tests.Plugin
             return path;
         }
 
-        private static Feature F(long handle) => new Interaction().GetAllFeatures(new[] { handle }).Single();
 
-        private static string Get(long handle, string tag)
-        {
-            var feature = F(handle);
-            feature.GetLatestChanges();
-            return (string)feature.Properties.Single(p => p.Name == tag).Value;
-        }
 
         private static Cabinet Analyse(long handle, int version = 0)
         {

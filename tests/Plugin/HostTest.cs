@@ -6,6 +6,8 @@ using System.Reflection;
 using AutoCADStandIn;
 using BrateLio.StreetFeatureEngineDomain.SFEngine;
 using EngineStandIn;
+using JalroTix.Framework.Interactivity;
+using JalroTix.Framework.Interactivity.Core;
 using JalroTix.Framework.Interactivity.Tools;
 
 namespace Tests.Plugin
@@ -40,6 +42,16 @@ namespace Tests.Plugin
             {
                 list.AddRange(names);
             }
+        }
+
+        protected static Feature F(long handle) => new Interaction().GetAllFeatures(new[] { handle }).Single();
+
+        /// <summary>Reads a string property back from the drawing.</summary>
+        protected static string Get(long handle, string tag)
+        {
+            var feature = F(handle);
+            feature.GetLatestChanges();
+            return (string)feature.Properties.Single(p => p.Name == tag).Value;
         }
 
         /// <summary>Runs the command as typed on the host's command line and returns what it wrote.</summary>

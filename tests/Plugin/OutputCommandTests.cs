@@ -36,14 +36,7 @@ namespace Tests.Plugin
         private static Table Single(Func<Table, bool> which = null) => Drawn.OfType<Table>().Single(which ?? (t => true));
         private string[] Files => Directory.GetFiles(dir).Select(Path.GetFileName).ToArray();
 
-        private static Feature F(long handle) => new Interaction().GetAllFeatures(new[] { handle }).Single();
 
-        private static string Get(long handle, string tag)
-        {
-            var feature = F(handle);
-            feature.GetLatestChanges();
-            return (string)feature.Properties.Single(p => p.Name == tag).Value;
-        }
 
         private static string Sha256(string path) => string.Concat(SHA256.Create().ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
 
