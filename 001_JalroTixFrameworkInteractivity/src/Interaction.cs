@@ -75,21 +75,19 @@ namespace JalroTix.Framework.Interactivity
 
             // Determine which geometry in the feature was clicked closest to and use it
             // to create the label. Otherwise the label will be created on the featureGeometry.
-            Guid cSupportingGeomId = new Guid();
+            Guid supportingGeometryId = new Guid();
             // The lookup leaves the id as Guid.Empty when no geometry is near the point. The
             // feature's main geometry is then used, so a label is still created.
-            engine.GetClosestGeometryIdAtPoint( feature.featureId, selectedPointVertex, ref cSupportingGeomId );
-            if (Equals( cSupportingGeomId, Guid.Empty ))
+            engine.GetClosestGeometryIdAtPoint( feature.featureId, selectedPointVertex, ref supportingGeometryId );
+            if (Equals( supportingGeometryId, Guid.Empty ))
             {
-                cSupportingGeomId = instance.GeometryID;
+                supportingGeometryId = instance.GeometryID;
             }
 
             // The label is always dynamic. A null or empty expression is passed through as given.
-            var result = engine.TryCreateDataAnnotation(
-                feature.featureId, cSupportingGeomId, selectedPointVertex, labelInsertionVertex,
+            return engine.TryCreateDataAnnotation(
+                feature.featureId, supportingGeometryId, selectedPointVertex, labelInsertionVertex,
                 withDynamicLabel: true, expression: customDescriptorExpression );
-
-            return result;
         }
 
         /// <summary>
@@ -113,20 +111,20 @@ namespace JalroTix.Framework.Interactivity
                 .OfType<BrateLio.KTS_SpatialObjects.TableStyle>()
                 .Select( ts => ts.ID );
 
-            var theList = new List<TableStyle>();
+            var styles = new List<TableStyle>();
             foreach (var key in keys)
             {
                 var instance = engine.GetEntityStyle( key, false ) as BrateLio.KTS_SpatialObjects.TableStyle;
                 if (instance != null)
                 {
-                    var thatStyle = new TableStyle( instance );
-                    theList.Add( thatStyle );
+                    var style = new TableStyle( instance );
+                    styles.Add( style );
                 }
             }
 
-            tableStyles = theList;
+            tableStyles = styles;
 
-            return theList.Count > 0;
+            return styles.Count > 0;
         }
 
         /// <summary>

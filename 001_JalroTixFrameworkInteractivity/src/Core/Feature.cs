@@ -161,7 +161,7 @@ namespace JalroTix.Framework.Interactivity.Core
         }
         #endregion
 
-        #region Private 'Lush' Functions
+        #region Private Refresh Functions
         private void RefreshInternals()
         {
             // The order matters: each refresh throws ArgumentNullException if the target is gone.
@@ -237,9 +237,6 @@ namespace JalroTix.Framework.Interactivity.Core
                                 }
                                 else
                                 {
-                                    // Read from the live feature: capturing instance here would hold
-                                    // the engine object strongly.
-                                    Guid[] mappingObject = new Guid[] { sf.RID };
                                     try
                                     {
                                         SFAttribute first = sf.RetrieveViewableAttributes()

@@ -116,7 +116,7 @@ namespace JalroTix.Framework.Interactivity.Core
         public object Value {
             get { return value; }
             // IsDirty becomes true only on a real change. Setting an equal value raises no event.
-            set { if (SetField(ref this.value, value, "Value")) { IsDirty = true; }; }
+            set { if (SetField(ref this.value, value, "Value")) { IsDirty = true; } }
         }
 
         public string Name

@@ -148,8 +148,7 @@ namespace JalroTix.Framework.Interactivity.Features
             var partitionedIndices = new List<int>();
             while (i < indices.Length - 1)
             {
-                var next = i + 1;
-                partitionedIndices.AddRange(Range(indices[i], indices[next]));
+                partitionedIndices.AddRange(Range(indices[i], indices[i + 1]));
                 i++;
             }
 
