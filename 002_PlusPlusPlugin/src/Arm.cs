@@ -28,19 +28,18 @@ namespace PlusPlusPlugin
         {
             PropertyChanged += CableStartID_PropertyChanged;       
 
-            ArmType endConnectionType = ArmType.HighPowerArm;
+            connectionType = ArmType.HighPowerArm;
             // A cable whose first and last vertices coincide is a ring, and this check wins over
             // PASSIVELY_SAFE. Any other cable without PASSIVELY_SAFE is a high power arm.
             if (Utility.LogicallyEqual(cable.Vertices[0], cable.Vertices[cable.Vertices.Length - 1]))
             {
-                endConnectionType = ArmType.Ring;
+                connectionType = ArmType.Ring;
             }
             else if (KSProperties.GetProperty<bool>(cable, "PASSIVELY_SAFE"))
             {
-                endConnectionType = ArmType.LowPowerArm;
+                connectionType = ArmType.LowPowerArm;
             }
 
-            connectionType = endConnectionType;
             version = KSProperties.GetArmVersion(cable);
 
             logger.Debug("Arm type: {0} created., with start and end points: {1} - {2}{3}", ConnectionType.ToString(), cable.Vertices[0], cable.Vertices[cable.Vertices.Length - 1], version != 0 ? string.Format(", versioned at {0}", version) : string.Empty);
@@ -251,7 +250,7 @@ namespace PlusPlusPlugin
             // reverse direction from VoltageAtCtb. Other arm types keep the base result.
             if (connectionType == ArmType.Ring && MainCablePoleCount > 0)
             {
-                CalculateBalancedLoad(ProductReader.VoltageAtCtb, CalculationDirection.Reverse, 28d);
+                CalculateBalancedLoad(ProductReader.VoltageAtCtb, CalculationDirection.Reverse, SystemNominalVoltage);
             }
             //nothing for lower powered arms as of now
         }

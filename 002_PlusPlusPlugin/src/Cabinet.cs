@@ -188,15 +188,15 @@ namespace PlusPlusPlugin
                 var poles = new List<Pole>();
                 foreach (Cic cic in cics)
                 {
-                    foreach (var cic_con in cic.Connections)
+                    foreach (var arm in cic.Connections)
                     {
                         // For each arm, its main-cable poles come first, then the spur poles of
                         // each of them.
-                        poles.AddRange(cic_con.MainCablePoles);
+                        poles.AddRange(arm.MainCablePoles);
 
-                        foreach (var con in cic_con.MainCablePoles)
+                        foreach (var pole in arm.MainCablePoles)
                         {
-                            poles.AddRange(con.PolesOnSpurs);
+                            poles.AddRange(pole.PolesOnSpurs);
                         }
                     }
                 }
@@ -242,14 +242,14 @@ namespace PlusPlusPlugin
         {
             get
             {
-                var allCics = new List<Arm>();
+                var allArms = new List<Arm>();
 
-                foreach (var con in Cics)
+                foreach (var cic in Cics)
                 {
-                    allCics.AddRange(con.Connections);
+                    allArms.AddRange(cic.Connections);
                 }
 
-                return allCics;
+                return allArms;
             }
         }
 
@@ -258,19 +258,19 @@ namespace PlusPlusPlugin
         {
             get
             {
-                var allCics = new List<Arm>();
+                var allArms = new List<Arm>();
 
-                foreach (var con in Cics)
+                foreach (var cic in Cics)
                 {
-                    allCics.AddRange(con.Connections);
+                    allArms.AddRange(cic.Connections);
                 }
 
                 if (HasExpansion && this != ExpansionCabinet)
                 {
-                    allCics.AddRange(ExpansionCabinet.Connections);
+                    allArms.AddRange(ExpansionCabinet.Connections);
                 }
 
-                return allCics;
+                return allArms;
             }
         }
 
@@ -488,20 +488,20 @@ namespace PlusPlusPlugin
                 cicCount = existingCicCount;
             }
 
-            // cabinetCapacityExceeded stays true unless a limit check fails, and a list is
+            // withinCabinetCapacity stays true unless a limit check fails, and a list is
             // returned only while it is true.
             var successfullyPopulatedCics = true;
-            var cabinetCapacityExceeded = true;
+            var withinCabinetCapacity = true;
 
             //Get all the instances of non-multicore arms on the controller and sort by load in descneding order
-            var instancesInstancesSingApps =
+            var unversionedArms =
                 connections.Where(c => !c.IsVersioned).ToList();
 
-            if (instancesInstancesSingApps.Count > 0)
+            if (unversionedArms.Count > 0)
             {
                 // Largest current first, so the heaviest arms are placed while the CICs are still
                 // empty.
-                var connDescOrdered = instancesInstancesSingApps.OrderByDescending(a => a.CumulativeCurrent).ToList();
+                var connDescOrdered = unversionedArms.OrderByDescending(a => a.CumulativeCurrent).ToList();
 
                 //Start by trying to add the connections to the existing number of CICS
                 //if this is not possible continue with a new CIC added to the system
@@ -569,7 +569,7 @@ namespace PlusPlusPlugin
                     {
                         // Going past CabinetMaxCics reports the network as invalid and leaves the
                         // loop, and the method then returns null.
-                        cabinetCapacityExceeded = false;
+                        withinCabinetCapacity = false;
 
                         issueHandler.AddIssue("Cable Allocation", "The number of connections cannot be supported. The number of CICs required for them exceeds cabinet capacity.", IssueLevel.InvalidNetwork, Logger);
                         break;
@@ -583,14 +583,14 @@ namespace PlusPlusPlugin
                     else if (processedCics.Sum(cic => cic.TotalLoad) > 2 * LoadingUtility.Instance.GetCabinetMaxLoad(PowerRedundancy))
                     {
                         issueHandler.AddIssue("Cable Allocation", "The number of connections cannot be supported. The number of CICs required exceeds cabinet power provisions.", IssueLevel.InvalidNetwork, Logger);
-                        cabinetCapacityExceeded = false;
+                        withinCabinetCapacity = false;
 
                         break;
                     }
                 } while (!successfullyPopulatedCics);
             }
 
-            if (cabinetCapacityExceeded)
+            if (withinCabinetCapacity)
             {
                 Logger.Debug("Successfully added {0} connections to {1} CICs. Expansion: {2:Yes;;No}.", connections.Count, cicCount, expansionRequired);
 
@@ -700,14 +700,14 @@ namespace PlusPlusPlugin
                     Logger.Debug("Balancing new CICs across cabinets for Non-Redundant power system...");
                     foreach (var cic in nonVersionedCicsAscLoad)
                     {
-                        bool bassedTest = false;
+                        bool passedTest = false;
                         // Try to add CIC to a Cab
                         var cabsAscLoad = allCabs.OrderBy(cab => cab.Load).ThenBy(c => c.Name).ToList();
                         for (int c = 0; c < cabsAscLoad.Count; c++)
                         {
                             var cab = cabsAscLoad[c];
-                            bassedTest = cab.TryAdd(cic);
-                            if (bassedTest == true)
+                            passedTest = cab.TryAdd(cic);
+                            if (passedTest == true)
                             {
                                 cic.Cabinet = cab;
                                 break;
@@ -716,7 +716,7 @@ namespace PlusPlusPlugin
                                 Logger.Debug("Cabinet Allocation - Could not allocate CIC {0} to cabinet {1}.", cic.ID, cab.Name);
                         }
 
-                        if (bassedTest == false)
+                        if (passedTest == false)
                         {
                             errorsAllocatingCics++;
                             Logger.Error($"Cabinet Allocation - Error allocating CIC {cic.ID} to any cabinet.");
@@ -879,10 +879,10 @@ namespace PlusPlusPlugin
             CountAdditionalSealExpansions(CabinetIdentifier.Main);
             CountAdditionalSealExpansions(CabinetIdentifier.Expansion);
 
-            var mainCabinetBatteryCapacityRequired = CountPsusRequired(CabinetIdentifier.Main);
+            var mainCabinetPsuCount = CountPsusRequired(CabinetIdentifier.Main);
             // More than MaxPsuPerInRush PSUs in the main cabinet, meaning 4 or more, adds an
             // HC007.
-            if (mainCabinetBatteryCapacityRequired > MaxPsuPerInRush)
+            if (mainCabinetPsuCount > MaxPsuPerInRush)
             {
                 PartNumbers.Add(ProductReader.Instance.GetControllerAccessoryPart("HC007"));
             }
@@ -890,7 +890,7 @@ namespace PlusPlusPlugin
             // The 100 W margin is added before comparing with 1000 W, so 905 W gives 1005 W and
             // selects HC006. More than 4 PSUs in the main cabinet also selects it. One part is
             // added for each cabinet.
-            if (TotalPower + TotalPowerMargin > MaxPowerStandardMSP || mainCabinetBatteryCapacityRequired > (MaxPsuPerInRush + 1))
+            if (TotalPower + TotalPowerMargin > MaxPowerStandardMSP || mainCabinetPsuCount > (MaxPsuPerInRush + 1))
             {
                 PartNumbers.Add(ProductReader.Instance.GetControllerAccessoryPart("HC006"));
                 if (HasExpansion)
@@ -903,21 +903,21 @@ namespace PlusPlusPlugin
                     PartNumbers.Add(ProductReader.Instance.GetControllerAccessoryPart("HC005"));
             }
 
-            var expansionCabinetBatteryCapacityRequired = 0;
+            var expansionCabinetPsuCount = 0;
             if (HasExpansion)
             {
                 // An expansion cabinet always adds one HC007, and one more if it holds more than 3
                 // PSUs.
                 PartNumbers.Add(ProductReader.Instance.GetControllerAccessoryPart("HC007"));
 
-                expansionCabinetBatteryCapacityRequired = CountPsusRequired(CabinetIdentifier.Expansion);
-                if (expansionCabinetBatteryCapacityRequired > MaxPsuPerInRush)
+                expansionCabinetPsuCount = CountPsusRequired(CabinetIdentifier.Expansion);
+                if (expansionCabinetPsuCount > MaxPsuPerInRush)
                     PartNumbers.Add(ProductReader.Instance.GetControllerAccessoryPart("HC007"));
             }
 
             // One HC004 for each PSU across both cabinets.
-            int totalBatteryCapacityRequired = mainCabinetBatteryCapacityRequired + expansionCabinetBatteryCapacityRequired;
-            PartNumbers.AddRange(Enumerable.Repeat(ProductReader.Instance.GetControllerAccessoryPart("HC004"), totalBatteryCapacityRequired));
+            int totalPsuCount = mainCabinetPsuCount + expansionCabinetPsuCount;
+            PartNumbers.AddRange(Enumerable.Repeat(ProductReader.Instance.GetControllerAccessoryPart("HC004"), totalPsuCount));
 
             // The first main CIC needs no set, so 3 CICs give 2 sets of HC002 and HC003, plus
             // HC011 and HC012. Enumerable.Repeat throws for a negative count, so the main cabinet
@@ -934,14 +934,14 @@ namespace PlusPlusPlugin
             if (HasExpansion)
             {
                 // Every expansion CIC needs a set, with HC011 added from 2 CICs and HC012 from 3.
-                var extraMainCabinetCics = ExpansionCabinet.Cics.Count;
+                var expansionCabinetCics = ExpansionCabinet.Cics.Count;
 
-                PartNumbers.AddRange(Enumerable.Repeat(ProductReader.Instance.GetControllerAccessoryPart("HC002"), extraMainCabinetCics));
-                PartNumbers.AddRange(Enumerable.Repeat(ProductReader.Instance.GetControllerAccessoryPart("HC003"), extraMainCabinetCics));
+                PartNumbers.AddRange(Enumerable.Repeat(ProductReader.Instance.GetControllerAccessoryPart("HC002"), expansionCabinetCics));
+                PartNumbers.AddRange(Enumerable.Repeat(ProductReader.Instance.GetControllerAccessoryPart("HC003"), expansionCabinetCics));
 
-                if (extraMainCabinetCics >= 2)
+                if (expansionCabinetCics >= 2)
                     PartNumbers.Add(ProductReader.Instance.GetControllerAccessoryPart("HC011"));
-                if (extraMainCabinetCics >= 3)
+                if (expansionCabinetCics >= 3)
                     PartNumbers.Add(ProductReader.Instance.GetControllerAccessoryPart("HC012"));
             }
         }

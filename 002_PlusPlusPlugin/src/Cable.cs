@@ -65,11 +65,11 @@ namespace PlusPlusPlugin
 
             if (thisEnd == ends[0])
             {
-                otherEnd = (ConnectionPoint)ends[1];
+                otherEnd = ends[1];
             }
             else if (thisEnd == ends[1])
             {
-                otherEnd = (ConnectionPoint)ends[0];
+                otherEnd = ends[0];
             }
             else
             {

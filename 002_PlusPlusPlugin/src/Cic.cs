@@ -310,7 +310,7 @@ namespace PlusPlusPlugin
                 double totalCappedLoad = 0;
                 // Ring and high power arms are all capped at this one bank maximum, whatever their
                 // bank. For example, with a 100 A maximum a 120 A ring adds 100 A.
-                double highPowerCIcBankMaxCurrent = LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forHighPowerArm: false, forPowerCalculation: true);
+                double highPowerCIcBankMaxCurrent = LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forBank1LowPowerArm: false, forPowerCalculation: true);
                 foreach (Arm arm in this.Connections)
                 {
                     if (arm.ConnectionType == ArmType.Ring || arm.ConnectionType == ArmType.HighPowerArm)
@@ -323,11 +323,10 @@ namespace PlusPlusPlugin
                     }
                     else
                     {
-                        this.GetBankForArm(arm);
                         // Low power arms on bank 1 (slots 16 and 17) are capped with
-                        // forHighPowerArm set, as in CheckLoadsAreValid; those on banks 2 and 3
+                        // forBank1LowPowerArm set, as in CheckLoadsAreValid; those on banks 2 and 3
                         // are not.
-                        double lowPowerCIcBankMaxCurrent = LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forHighPowerArm: this.GetBankForArm(arm) == 1, forPowerCalculation: true);
+                        double lowPowerCIcBankMaxCurrent = LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forBank1LowPowerArm: this.GetBankForArm(arm) == PowerBank1Id, forPowerCalculation: true);
                         totalCappedLoad += arm.CumulativeCurrent > lowPowerCIcBankMaxCurrent ? lowPowerCIcBankMaxCurrent : arm.CumulativeCurrent;
                         if (arm.CumulativeCurrent > lowPowerCIcBankMaxCurrent)
                         {
@@ -348,8 +347,6 @@ namespace PlusPlusPlugin
         /// <returns>Whether a combination of high power arms and low power arms can be accomodated on a CIC.</returns>
         public static bool CheckConnections(int totalHighPowerArmCount, int lowPowerArmCount)
         {
-            bool areConnectionsValid = true;
-
             foreach (var cicConfiguration in CicConfigurations)
             {
                 // A configuration (H, L) rejects any count with at least H - 1 high power arms and
@@ -364,7 +361,7 @@ namespace PlusPlusPlugin
                 }
             }
 
-            return areConnectionsValid;
+            return true;
         }
 
         /// <summary>
@@ -424,15 +421,15 @@ namespace PlusPlusPlugin
 
             if (indexOfArmInCtbConnections == 0 || indexOfArmInCtbConnections == 1 || indexOfArmInCtbConnections == 16 || indexOfArmInCtbConnections == 17)
             {
-                bankId = 1;
+                bankId = PowerBank1Id;
             }
             else if (indexOfArmInCtbConnections == 2 || indexOfArmInCtbConnections == 3 || (indexOfArmInCtbConnections >= 11 && indexOfArmInCtbConnections <= 15))
             {
-                bankId = 2;
+                bankId = PowerBank2Id;
             }
             else if (indexOfArmInCtbConnections >= 4 && indexOfArmInCtbConnections <= 10)
             {
-                bankId = 3;
+                bankId = PowerBank3Id;
             }
             else
             {
@@ -473,10 +470,10 @@ namespace PlusPlusPlugin
         /// <returns>The total load on the power bank.</returns>
         public double GetPercentageLoadOnPowerBank(int powerBankId)
         {
-            // Rated with forPowerCalculation and forHighPowerArm both false for every bank, while
+            // Rated with forPowerCalculation and forBank1LowPowerArm both false for every bank, while
             // the load checks pass forPowerCalculation true. For example, 150 A on a 200 A rating
             // gives 75%.
-            return (this.GetTotalLoadOnPowerBank(powerBankId) / LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forHighPowerArm: false, forPowerCalculation: false)) * 100;
+            return (this.GetTotalLoadOnPowerBank(powerBankId) / LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forBank1LowPowerArm: false, forPowerCalculation: false)) * 100;
         }
 
         /// <summary>
@@ -523,7 +520,7 @@ namespace PlusPlusPlugin
                 logger.Debug("Trying to add arm {0} as ring to CIC {1}.", arm.ID, this.ID);
 
                 // Ring mains use the outer tabs of the bank, so they fill the following indices first: index 1, index 3, index 5
-                for (int i = 1; i < 6; i += 2)
+                for (int i = 1; i < TotalHighPowerConnections; i += 2)
                 {
                     // For rings the load check skips the power bank checks, so only the capped
                     // total must fit the CIC maximum. A failed check has already emptied the slot,
@@ -931,7 +928,7 @@ namespace PlusPlusPlugin
             {
                 // Iterate over CIC CTB High Power Tabs accumulating the load of arms connected to each power bank - check against each power bank's max current using CIC type and arm type.
                 int powerBank = PowerBank1Id;
-                double highPowerArmsBankMaxCurrent = LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forHighPowerArm: false, forPowerCalculation: true);
+                double highPowerArmsBankMaxCurrent = LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forBank1LowPowerArm: false, forPowerCalculation: true);
                 // High power tabs are checked in pairs, (0, 1), (2, 3) and (4, 5), for banks 1, 2
                 // and 3.
                 for (int i = 0; i < TotalHighPowerConnections; i += 2)
@@ -961,8 +958,8 @@ namespace PlusPlusPlugin
                     var lowPowerArms = this.ctbConnections.Skip(i).Take(5);
                     // Skip/Take counts null slots too, so the count is 2 only for the last group,
                     // indices 16 and 17, the low power tabs of bank 1. Only that group is rated
-                    // with forHighPowerArm set.
-                    double lowPowerArmsBankMaxCurrent = LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forHighPowerArm: lowPowerArms.Count() == 2, forPowerCalculation: true);
+                    // with forBank1LowPowerArm set.
+                    double lowPowerArmsBankMaxCurrent = LoadingUtility.Instance.GetCicBankMaxCurrent(this.powerRedundancy, forBank1LowPowerArm: lowPowerArms.Count() == 2, forPowerCalculation: true);
                     if (lowPowerArms.Sum(arm => arm != null ? (arm.CumulativeCurrent > lowPowerArmsBankMaxCurrent ? lowPowerArmsBankMaxCurrent : arm.CumulativeCurrent) : 0) > lowPowerArmsBankMaxCurrent)
                     {
                         logger.Trace("Low Power Arms on bank {0} on CIC {1} exceed {2:0.0000}A, removing last arm added.", powerBank, this.ID, lowPowerArmsBankMaxCurrent);

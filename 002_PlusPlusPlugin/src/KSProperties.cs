@@ -181,7 +181,7 @@ namespace PlusPlusPlugin
                         // or "false", ignoring case, or this fails and returns default.
                         try
                         {
-                            returnValue = (T)(object)Convert.ToBoolean(string.Empty.Equals(property.Value) ? "false" : (object)property.Value);
+                            returnValue = (T)(object)Convert.ToBoolean(string.Empty.Equals(property.Value) ? "false" : property.Value);
                             success = true;
                         }
                         catch (FormatException)
@@ -193,7 +193,7 @@ namespace PlusPlusPlugin
                     {
                         // The stored runtime type must equal T exactly. For example, a number
                         // stored as a string reads as default for int.
-                        returnValue = (T)(object)property.Value;
+                        returnValue = (T)property.Value;
                         success = true;
                         break;
                     }

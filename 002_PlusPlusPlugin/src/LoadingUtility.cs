@@ -56,15 +56,15 @@ namespace PlusPlusPlugin
         /// Gets the Max Load of a CIC power bank.
         /// </summary>
         /// <param name="redundancy">True or False.</param>
-        /// <param name="forHighPowerArm">True or False.</param>
+        /// <param name="forBank1LowPowerArm">True or False.</param>
         /// <param name="forPowerCalculation">True to limit the value to the Max Load of the CIC.</param>
         /// <returns>Returns the Max Load available (A).</returns>
-        public double GetCicBankMaxCurrent(bool redundancy, bool forHighPowerArm = false, bool forPowerCalculation = false)
+        public double GetCicBankMaxCurrent(bool redundancy, bool forBank1LowPowerArm = false, bool forPowerCalculation = false)
         {
             double currentMaxValue = 0;
 
             // The low-power special rating takes precedence over both redundancy and forPowerCalculation.
-            if (forHighPowerArm)
+            if (forBank1LowPowerArm)
             {
                 return ProductReader.CicPowerBank1LowPowerMaxCurrent;
             }
@@ -136,18 +136,18 @@ namespace PlusPlusPlugin
                 // Integer division drops leftover supplies. For example, 7 supplies at 3 per kit
                 // give 2 kits, and the seventh supply adds no current. A zero per-kit count throws
                 // DivideByZeroException.
-                int cicCount = ProductReader.CabinetMaxPSU / ProductReader.MaxRedundantPsuPerPowerKit;
+                int powerKitCount = ProductReader.CabinetMaxPSU / ProductReader.MaxRedundantPsuPerPowerKit;
                 switch (ProductReader.MaxRedundantPsuPerPowerKit)
                 {
                     case 2:
-                        currentMaxValue = ProductReader.Redundant2PsuKitMaxCurrent * cicCount;
+                        currentMaxValue = ProductReader.Redundant2PsuKitMaxCurrent * powerKitCount;
                         break;
                     case 3:
-                        currentMaxValue = ProductReader.Redundant3PsuKitMaxCurrent * cicCount;
+                        currentMaxValue = ProductReader.Redundant3PsuKitMaxCurrent * powerKitCount;
                         break;
                     // Any per-kit count other than 2 or 3 is rated as a two-supply kit.
                     default:
-                        currentMaxValue = ProductReader.Redundant2PsuKitMaxCurrent * cicCount;
+                        currentMaxValue = ProductReader.Redundant2PsuKitMaxCurrent * powerKitCount;
                         break;
                 }
             }
