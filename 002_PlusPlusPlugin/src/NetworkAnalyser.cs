@@ -221,18 +221,18 @@ namespace PlusPlusPlugin
         private static Smartloop BuildSmartloop(DuctBox smartloopEntity, Feature startFeature = null)
         {
             // Every smartloop node is created with the fixed name "SL1".
-            var node = new Smartloop("SL1", smartloopEntity);
+            var smartloop = new Smartloop("SL1", smartloopEntity);
             // A start at a pole takes its pole number, and a start at a controller uses "0". Any
             // other start feature leaves the pole number unset.
             if (startFeature is FeaturePole)
             {
-                node.SmartloopNode.PoleNumber = KSProperties.GetPoleNumber(startFeature);
+                smartloop.SmartloopNode.PoleNumber = KSProperties.GetPoleNumber(startFeature);
             }
             else if (startFeature is Controller)
             {
-                node.SmartloopNode.PoleNumber = "0";
+                smartloop.SmartloopNode.PoleNumber = "0";
             }
-            return node;
+            return smartloop;
         }
 
         /// <summary>
@@ -243,11 +243,11 @@ namespace PlusPlusPlugin
         private static void BuildPedEquipment(Pole pole, PushButton pedEntity)
         {
             string type = KSProperties.GetFeatureType(pedEntity);
-            string nodeType = ProductReader.Instance.GetEquipmentType(type);
+            string equipmentType = ProductReader.Instance.GetEquipmentType(type);
 
             // All three nearside variants build a Nearside. A pdu type whose sub-type is neither
             // wait nor pdu adds nothing and logs nothing.
-            switch (nodeType)
+            switch (equipmentType)
             {
                 case "nearside":
                 case "nearside+pdunode":
@@ -270,7 +270,7 @@ namespace PlusPlusPlugin
                     }
                     break;
                 default:
-                    logger.Error("Unknown node type for Ped equipment {0}, Type: {1}", type, nodeType);
+                    logger.Error("Unknown node type for Ped equipment {0}, Type: {1}", type, equipmentType);
                     break;
             }
         }
@@ -307,9 +307,9 @@ namespace PlusPlusPlugin
             // to the pole and phase that used it first.
             Dictionary<string, Tuple<string, string>> detectorNames = new Dictionary<string, Tuple<string, string>>(); // dictionary for storing detector name clashes.
 
-            foreach (Cabinet cabinet1 in cabinet.Cabinets)
+            foreach (Cabinet subCabinet in cabinet.Cabinets)
             {
-                foreach (Cic cic in cabinet1.Cics)
+                foreach (Cic cic in subCabinet.Cics)
                 {
                     foreach (Arm arm in cic.Connections)
                     {
@@ -318,23 +318,23 @@ namespace PlusPlusPlugin
                             // Counts and name lists are rebuilt for each pole, so numbering
                             // restarts at 1 for every phase on every pole.
                             var phaseNodeCounts = new Dictionary<string, int>();
-                            var phaseNodeIDs = new Dictionary<string, List<string>>();
+                            var phaseNodeNames = new Dictionary<string, List<string>>();
                             foreach (Node node in pole.Nodes)
                             {
                                 if (!phaseNodeCounts.ContainsKey(node.Phase))
                                 {
-                                    phaseNodeIDs.Add(node.Phase, new List<string> { node.NodeName });
+                                    phaseNodeNames.Add(node.Phase, new List<string> { node.NodeName });
                                     phaseNodeCounts.Add(node.Phase, 1);
                                 }
                                 else
                                 {
-                                    phaseNodeIDs.TryGetValue(node.Phase, out List<string> value);
+                                    phaseNodeNames.TryGetValue(node.Phase, out List<string> value);
                                     value.Add(node.NodeName);
                                 }
                             }
 
                             // check for node name uniqueness for phases with more than one node.
-                            foreach (KeyValuePair<string, List<string>> kvp in phaseNodeIDs)
+                            foreach (KeyValuePair<string, List<string>> kvp in phaseNodeNames)
                             {
                                 // Only a phase with two or more nodes on the pole needs node
                                 // names. Those names must all be present and all different. A
@@ -483,9 +483,9 @@ namespace PlusPlusPlugin
             cabinet.Version = version;
             logger.Debug("Versioned cabinet '{0}' at version {1}", cabinet.ID, version);
 
-            foreach (Cabinet cabinet1 in cabinet.Cabinets)
+            foreach (Cabinet subCabinet in cabinet.Cabinets)
             {
-                foreach (Cic cic in cabinet1.Cics)
+                foreach (Cic cic in subCabinet.Cics)
                 {
                     foreach (Arm arm in cic.Connections)
                     {
@@ -745,7 +745,7 @@ namespace PlusPlusPlugin
                     // same and the pole-pair checks are skipped.
                     bool onlySmartloops = firstPole.Equals(lastPole) && fSmartloops.Any();
 
-                    var otherSpurCables = spurCables.Select(s => s).ToList();
+                    var otherSpurCables = spurCables.ToList();
                     otherSpurCables.Remove(cable);
 
                     // Pole pairs already reported for a doubled spur are skipped, so the same
@@ -841,7 +841,7 @@ namespace PlusPlusPlugin
                     }
 
                     // A pole may be fed by only one cable from this cabinet.
-                    if (pole.GetPhysicallyConnectedCables().Select(c => c).Intersect(cabinetCables).Count() > 1)
+                    if (pole.GetPhysicallyConnectedCables().Intersect(cabinetCables).Count() > 1)
                     {
                         issueHandler.AddIssue("Pole Connections", string.Format("Pole {0} at {1} has been connected to more than one cable from the cabinet.", KSProperties.GetPoleNumber(pole), pole.BasePoint), IssueLevel.Required, logger);
                     }
@@ -1036,10 +1036,10 @@ namespace PlusPlusPlugin
                 {
                     // For type 077A, a successful read of any of the four detector inputs is an
                     // error. The || stops at the first one found.
-                    if (KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_1", out string ussName)
-                        || KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_2", out ussName)
-                        || KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_3", out ussName)
-                        || KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_4", out ussName))
+                    if (KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_1", out string detectorInputName)
+                        || KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_2", out detectorInputName)
+                        || KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_3", out detectorInputName)
+                        || KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_4", out detectorInputName))
                     {
                         issueHandler.AddIssue("Signal Head Properties", string.Format("LLCS connected at pole: {0} cannot have detectors assigned to it.", KSProperties.GetPoleNumber(signal)), IssueLevel.Required, logger);
                     }
@@ -1106,11 +1106,11 @@ namespace PlusPlusPlugin
                 }
 
                 KSProperties.TryGetValue(signal, "NODE_NAME", out string nodeName);
-                var pCAT = KSProperties.GetFeatureType(signal);
+                var signalType = KSProperties.GetFeatureType(signal);
 
                 // A name is required only for countdown products. Names of other signals, where
                 // given, are still collected for the duplicate check.
-                if (string.IsNullOrEmpty(nodeName) && ProductReader.Instance.GetEquipmentType(pCAT) == "countdown")
+                if (string.IsNullOrEmpty(nodeName) && ProductReader.Instance.GetEquipmentType(signalType) == "countdown")
                 {
                     issueHandler.AddIssue("PCAT Properties", string.Format("PCAT found on pole {0} without a name.", KSProperties.GetPoleNumber(signal)), IssueLevel.Required, logger);
                 }
@@ -1169,7 +1169,7 @@ namespace PlusPlusPlugin
                         // The valid values are 0, 1 and 2.
                         if (KSProperties.TryGetValue(nearside, "AUDIBLE", out int audible))
                         {
-                            if (audible != 0 && audible != 1 && audible != 2)
+                            if (audible != (int)AudibleType.None && audible != (int)AudibleType.Normal && audible != (int)AudibleType.LoudAndQuiet)
                             {
                                 issueHandler.AddIssue("Nearside Properties", string.Format("A Wait/PDU on pole {0} has not been provided with a valid Audible value of 0 (None), 1 (Normal/Loud) or 2 (Loud and Quiet).", poleNumber), IssueLevel.Required, logger);
                             }
@@ -1212,7 +1212,7 @@ namespace PlusPlusPlugin
                     // issue.
                     if (KSProperties.TryGetValue(wait, "AUDIBLE", out int audible))
                     {
-                        if (audible != 0 && audible != 1 && audible != 2)
+                        if (audible != (int)AudibleType.None && audible != (int)AudibleType.Normal && audible != (int)AudibleType.LoudAndQuiet)
                         {
                             issueHandler.AddIssue("Wait/PDU Properties", string.Format("A Wait/PDU on pole {0} has not been provided with a valid Audible value of 0 (None), 1 (Normal/Loud) or 2 (Loud and Quiet).", poleNumber), IssueLevel.Required, logger);
                         }
@@ -1315,9 +1315,9 @@ namespace PlusPlusPlugin
             foreach (Signal otherSignal in otherSignals)
             {
                 KSProperties.TryGetValue(otherSignal, "NODE_NAME", out string pCATName);
-                var pCAT = KSProperties.GetFeatureType(otherSignal);
+                var signalType = KSProperties.GetFeatureType(otherSignal);
 
-                if (!string.IsNullOrEmpty(pCATName) && ProductReader.Instance.GetEquipmentType(pCAT) == "countdown")
+                if (!string.IsNullOrEmpty(pCATName) && ProductReader.Instance.GetEquipmentType(signalType) == "countdown")
                 {
                     pCATNodeNames.Add(pCATName);
                 }
@@ -1397,8 +1397,8 @@ namespace PlusPlusPlugin
             foreach (Signal signal in signals)
             {
                 var type = KSProperties.GetFeatureType(signal);
-                KSProperties.TryGetValue(signal, "PCAT_NAME", out string pscatName);
-                if (ProductReader.Instance.GetEquipmentType(type) == "farside" && !string.IsNullOrEmpty(pscatName))
+                KSProperties.TryGetValue(signal, "PCAT_NAME", out string pcatName);
+                if (ProductReader.Instance.GetEquipmentType(type) == "farside" && !string.IsNullOrEmpty(pcatName))
                 {
                     KSProperties.TryGetValue(signal, "DETECTOR_INPUT_NAME_4", out string pcatFaultyName);
                     if (!string.IsNullOrEmpty(pcatFaultyName))
@@ -1420,7 +1420,7 @@ namespace PlusPlusPlugin
             }
             else
             {
-                foreach (string faultName in from validFaultyName in validFaultyNames select validFaultyName)
+                foreach (string faultName in validFaultyNames)
                 {
                     // An AGD counts when its name contains the faulty input name. For example,
                     // "D4" flags AGDs named "D4" and "D41".
@@ -1553,9 +1553,9 @@ namespace PlusPlusPlugin
                         if (pole.Spurs.Count > 0)
                         {
                             // make sure all the spurs are assigned to unique node ids.
-                            var notNull = pole.Spurs.Where(s => !string.IsNullOrEmpty(s.ID)).GroupBy(s => s.ID).Select(s => new { NodeID = s.Key, Count = s.Count() }).ToDictionary(s => s.NodeID, s => s.Count);
+                            var spurCountByNodeId = pole.Spurs.Where(s => !string.IsNullOrEmpty(s.ID)).GroupBy(s => s.ID).Select(s => new { NodeID = s.Key, Count = s.Count() }).ToDictionary(s => s.NodeID, s => s.Count);
                             var nodeIdsOnPole = pole.Nodes.Where(n => !string.IsNullOrEmpty(n.NodeIdentifier)).Select(s=>s.NodeIdentifier);
-                            foreach (var spurAssoc in notNull)
+                            foreach (var spurAssoc in spurCountByNodeId)
                             {
                                 if (spurAssoc.Value > 1)
                                 {
@@ -1741,7 +1741,7 @@ namespace PlusPlusPlugin
             // Remote box signs (Type 091) are not built as signal heads.
             foreach (var signalEntity in poleEntity.DirectlyConnectedTo<Signal>().Where(s => s.Alias != "Type 091"))
             {
-                BuildSignal(pole, signalEntity as Signal);
+                BuildSignal(pole, signalEntity);
             }
 
             foreach (var pedEntity in poleEntity.DirectlyConnectedTo<PushButton>())
@@ -1758,7 +1758,7 @@ namespace PlusPlusPlugin
                 {
                     foreach (var signalEntity in otherEntity.DirectlyConnectedTo<Signal>())
                     {
-                        BuildSignal(pole, signalEntity as Signal);
+                        BuildSignal(pole, signalEntity);
                     }
                 }
                 else if (otherEntity.Alias.ToLower().Contains("detector") || otherEntity.Alias.ToLower().Contains("pec"))
@@ -1780,11 +1780,11 @@ namespace PlusPlusPlugin
             // Each spur numbers its poles from 1.
             nodeOrderIdSpurCable = 1;
 
-            CableStart nextCableStart = new Spur(cable, pole);
+            Spur spur = new Spur(cable, pole);
 
-            BuildCableChain(cable, nextCableStart, pole.PoleEntity);
+            BuildCableChain(cable, spur, pole.PoleEntity);
 
-            return nextCableStart as Spur;
+            return spur;
         }
 
         /// <summary>
@@ -1797,8 +1797,7 @@ namespace PlusPlusPlugin
             var arms = new List<Arm>();
             foreach (var cable in cableList)
             {
-                Arm nextArm = BuildArm(cable);
-                arms.Add(nextArm);
+                arms.Add(BuildArm(cable));
             }
 
             return cabinet.ProcessConnections(arms);
@@ -1814,11 +1813,11 @@ namespace PlusPlusPlugin
             // Each arm numbers its poles from 1.
             nodeOrderIdMainCable = 1;
 
-            CableStart nextCableStart = new Arm(cable);
+            Arm arm = new Arm(cable);
 
-            BuildCableChain(cable, nextCableStart, cabinet.CabinetEntity);
+            BuildCableChain(cable, arm, cabinet.CabinetEntity);
 
-            return nextCableStart as Arm;
+            return arm;
         }
 
         /// <summary>
@@ -1891,10 +1890,10 @@ namespace PlusPlusPlugin
             {
                 if (hasPoles)
                 {
-                    FeaturePole polesOnCableInfo = polesOnCable[vertexIndex];
-                    if (polesOnCableInfo != null)
+                    FeaturePole poleEntity = polesOnCable[vertexIndex];
+                    if (poleEntity != null)
                     {
-                        Pole pole = BuildPole(polesOnCableInfo);
+                        Pole pole = BuildPole(poleEntity);
 
                         // The segment runs from the last vertex that held a pole, so bends without
                         // poles are included in it. For example, a 40 segment from the cabinet to
@@ -1924,44 +1923,44 @@ namespace PlusPlusPlugin
                         pole.UpstreamCable = cableToStartPoint;
 
                         // build the spurs
-                        foreach (var thisPoleCable in polesOnCableInfo.GetPhysicallyConnectedCables())
+                        foreach (var thisPoleCable in poleEntity.GetPhysicallyConnectedCables())
                         {
                             // Only cables that start at this pole (vertex 0) become spurs, and the
                             // cable being walked is excluded. Building a spur recurses through
                             // BuildCableChain before the checks on this pole below.
-                            if (thisPoleCable != cable && thisPoleCable.GetCableVertexOfFeature(polesOnCableInfo) == 0)
+                            if (thisPoleCable != cable && thisPoleCable.GetCableVertexOfFeature(poleEntity) == 0)
                             {
-                                var spurCable = BuildSpur(thisPoleCable, pole);
+                                var spur = BuildSpur(thisPoleCable, pole);
                                 // This is set after the spur is built and reflects whether the
                                 // spur cable itself has smartloop vertices.
-                                spurCable.IsSmartloopSpur = GetSmartloopsOnCable(thisPoleCable).Where(x => x != null).Any();
-                                pole.Add(spurCable);
+                                spur.IsSmartloopSpur = GetSmartloopsOnCable(thisPoleCable).Where(x => x != null).Any();
+                                pole.Add(spur);
                             }
                         }
 
                         // Nodes that can take a spur are counted: nearsides, and RAG nodes that
                         // have no PCAT name and are not type 077A. For example, two spurs on a
                         // pole with one nearside and one 077A head give 2 > 1.
-                        var count = 0;
+                        var spurCapableNodeCount = 0;
                         foreach (var n in pole.Nodes)
                         {
-                            if (n is NearsideNode node)
+                            if (n is NearsideNode)
                             {
-                                count++;
+                                spurCapableNodeCount++;
                             }
                             else if (n is RagNode ragNode)
                             {
                                 if (string.IsNullOrEmpty(ragNode.PcatName) && KSProperties.GetFeatureType(n.FeatureEntity) != "077A")
                                 {
-                                    count++;
+                                    spurCapableNodeCount++;
                                 }
                             }
                         }
 
-                        if (pole.Spurs.Count > count)
+                        if (pole.Spurs.Count > spurCapableNodeCount)
                         {
                             issueHandler.AddIssue("Spurs and Nodes",
-                                string.Format("{0} spur(s) found at pole {1} cannot be supported as there's only {2} node(s) available on that pole.", pole.Spurs.Count, pole.ID, count),
+                                string.Format("{0} spur(s) found at pole {1} cannot be supported as there's only {2} node(s) available on that pole.", pole.Spurs.Count, pole.ID, spurCapableNodeCount),
                                 IssueLevel.Required,
                                 logger);
                         }
