@@ -109,7 +109,7 @@ namespace PlusPlusPlugin
                         if (stringBuilder.ToString().Length == 0)
                         {
                             logger.Debug("BoQ Table nothing to export.");
-                            var bubble = StatusBarHelper.WriteStatusBubble("BoQ Export", "There is no BoQ information to export.", Autodesk.AutoCAD.Windows.IconType.Warning);
+                            StatusBarHelper.WriteStatusBubble("BoQ Export", "There is no BoQ information to export.", Autodesk.AutoCAD.Windows.IconType.Warning);
                             return;
                         }
                     }
@@ -207,66 +207,66 @@ namespace PlusPlusPlugin
 
             // Add further row for each part number
             int startIndex = ++row;
-            List<PartEntry> listOfStrings = new List<PartEntry>();
+            List<PartEntry> parts = new List<PartEntry>();
             // Cabinet-level parts are added first, then pole equipment. Grouping keeps the order
             // in which each part number first appears, so this order sets the row order.
-            listOfStrings.AddRange(cabinet.PartNumbers);
-            List<Pole> polesToCovert = new List<Pole>();
-            polesToCovert.AddRange(cabinet.Poles);
+            parts.AddRange(cabinet.PartNumbers);
+            List<Pole> polesToCount = new List<Pole>();
+            polesToCount.AddRange(cabinet.Poles);
             // Poles of an expansion cabinet are counted in the same table.
             if (cabinet.HasExpansion)
             {
-                polesToCovert.AddRange(cabinet.ExpansionCabinet.Poles);
+                polesToCount.AddRange(cabinet.ExpansionCabinet.Poles);
             }
-            foreach (Pole p in polesToCovert)
+            foreach (Pole p in polesToCount)
             {
-                var agdsOnPanel = from detector in p.PoleMounts where detector is SignalHead select (SignalHead)detector;
-                foreach (SignalHead signalHead in agdsOnPanel)
+                var signalHeadsOnPole = from detector in p.PoleMounts where detector is SignalHead select (SignalHead)detector;
+                foreach (SignalHead signalHead in signalHeadsOnPole)
                 {
-                    listOfStrings.AddRange(signalHead.PartNumbers);
+                    parts.AddRange(signalHead.PartNumbers);
                 }
                 var solarCellsOnPanel = from detector in p.PoleMounts where detector is SolarCell select (SolarCell)detector;
                 foreach (SolarCell item in solarCellsOnPanel)
                 {
                     // Solar cells take their parts from the product list by entity type, not from
                     // the equipment object.
-                    listOfStrings.AddRange(ProductReader.Instance.GetEquipmentParts(item.EntityType));
+                    parts.AddRange(ProductReader.Instance.GetEquipmentParts(item.EntityType));
                 }
 
                 var agdOnPanel = from detector in p.PoleMounts where detector is Agd select (Agd)detector;
                 foreach (Agd agd in agdOnPanel)
                 {
-                    listOfStrings.AddRange(agd.PartNumbers);
+                    parts.AddRange(agd.PartNumbers);
                 }
 
                 var nearsideOnPanel = from detector in p.PoleMounts where detector is Nearside select (Nearside)detector;
                 foreach (Nearside nearside in nearsideOnPanel)
                 {
-                    listOfStrings.AddRange(nearside.PartNumbers);
+                    parts.AddRange(nearside.PartNumbers);
                 }
 
                 var pdusOnPanel = from detector in p.PoleMounts where detector is Pdu select (Pdu)detector;
                 foreach (Pdu pdu in pdusOnPanel)
                 {
-                    listOfStrings.AddRange(pdu.PartNumbers);
+                    parts.AddRange(pdu.PartNumbers);
                 }
 
                 var waitsOnPanel = from detector in p.PoleMounts where detector is Wait select (Wait)detector;
                 foreach (Wait wait in waitsOnPanel)
                 {
-                    listOfStrings.AddRange(wait.PartNumbers);
+                    parts.AddRange(wait.PartNumbers);
                 }
 
                 var smartloopOnPanel = from detector in p.PoleMounts where detector is Smartloop select (Smartloop)detector;
                 foreach (Smartloop smartloop in smartloopOnPanel)
                 {
-                    listOfStrings.AddRange(smartloop.PartNumbers);
+                    parts.AddRange(smartloop.PartNumbers);
                 }
             }
 
             // Rows are grouped by part number alone. Each row shows the description of the first
             // entry in its group. The quantity is the number of entries in the group.
-            var groupedPartNums = from item in listOfStrings group item by item.PartNumber;
+            var groupedPartNums = from item in parts group item by item.PartNumber;
 
             foreach (var g in groupedPartNums)
             {

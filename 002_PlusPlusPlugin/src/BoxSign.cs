@@ -11,7 +11,7 @@ namespace PlusPlusPlugin
         #region Private Fields
 
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
-        private PartEntry partNumber;
+        private PartEntry partEntry;
         private string panelName = string.Empty;
 
         #endregion
@@ -21,19 +21,19 @@ namespace PlusPlusPlugin
         /// <summary>
         /// Constructor initiating part number for the box sign entity.
         /// </summary>
-        /// <param name="partNumber">Part entry of the box sign</param>
-        public BoxSign(PartEntry partNumber)
+        /// <param name="partEntry">Part entry of the box sign</param>
+        public BoxSign(PartEntry partEntry)
         {
-            // partNumber must not be null, because its fields are read straight away for the log.
-            this.partNumber = partNumber;
-            logger.Debug("Created BoxSign object with partNumber: {0} and description: {1}", this.partNumber.PartNumber, this.partNumber.PartDescription);
+            // partEntry must not be null, because its fields are read straight away for the log.
+            this.partEntry = partEntry;
+            logger.Debug("Created BoxSign object with partNumber: {0} and description: {1}", this.partEntry.PartNumber, this.partEntry.PartDescription);
         }
 
         #endregion
 
         public string Name => panelName;
 
-        public PartEntry PartNumber => partNumber;
+        public PartEntry PartNumber => partEntry;
 
         #region Private Functions
         /// <summary>
@@ -53,11 +53,11 @@ namespace PlusPlusPlugin
                     // 'ZZ' becomes the RegSignVariant value named PDB_ plus the panel name without
                     // '+', written in two digits; a value of 7 gives "07". Enum.Parse throws when
                     // no member matches, and panelName is already set by then.
-                    partNumber.PartNumber = partNumber.PartNumber.Replace("ZZ", ((int)Enum.Parse(typeof(RegSignVariant), string.Format("PDB_{0}", boxSignName.Replace("+", string.Empty)))).ToString("D2"));        //D2 to display with leading zero
+                    partEntry.PartNumber = partEntry.PartNumber.Replace("ZZ", ((int)Enum.Parse(typeof(RegSignVariant), string.Format("PDB_{0}", boxSignName.Replace("+", string.Empty)))).ToString("D2"));        //D2 to display with leading zero
                     // Unlike the part number lookup, this modifier key keeps any '+' in the name.
-                    partNumber.PartDescription = string.Format(partNumber.PartDescription, ProductReader.Instance.GetDescriptionModifier(string.Format("PDB_{0}", boxSignName)));
+                    partEntry.PartDescription = string.Format(partEntry.PartDescription, ProductReader.Instance.GetDescriptionModifier(string.Format("PDB_{0}", boxSignName)));
                 }
-                logger.Debug("Added {0} panel to BoxSign object giving partNumber: {1} and description: {2}", boxSignName, partNumber.PartNumber, partNumber.PartDescription);
+                logger.Debug("Added {0} panel to BoxSign object giving partNumber: {1} and description: {2}", boxSignName, partEntry.PartNumber, partEntry.PartDescription);
             }
         } 
 

@@ -133,7 +133,7 @@ namespace PlusPlusPlugin
 
             int cabinetStart = ++rowIdx;
             int cicStart = cabinetStart;
-            int cableStart = cabinetStart;
+            int armStartRow = cabinetStart;
             int powerBankLoadStart = cabinetStart;
             int powerKitLoadStart = cabinetStart;
 
@@ -161,7 +161,7 @@ namespace PlusPlusPlugin
                     {
                         logger.Debug("Charting Arm {0}.", arm.ID);
 
-                        cableStart = rowIdx;
+                        armStartRow = rowIdx;
                         // With redundancy a kit serves a whole CIC; without it the kit is chosen
                         // per arm.
                         if (cab.PowerRedundancy)
@@ -201,7 +201,7 @@ namespace PlusPlusPlugin
 
                         // Arms without main cable poles get no merged power and load cells.
                         if (arm.MainCablePoleCount > 0)
-                            armRowsAndLoadSeverity.Add(new Tuple<int, int, LoadSeverity>(cableStart, rowIdx - 1, arm.LoadSeverity));
+                            armRowsAndLoadSeverity.Add(new Tuple<int, int, LoadSeverity>(armStartRow, rowIdx - 1, arm.LoadSeverity));
 
                         // These are stored after the rows are written, so the next arm compares
                         // against this one.

@@ -24,9 +24,9 @@ namespace PlusPlusPlugin
         private const int NodeSheetTextHeight = 3;
         private const string NodeSheetTableStyleName = "Plus+ Node Sheet Table Style";
         /// <summary>
-        /// Evaluates to 7, setting bits 1, 2 and 4 so style calls apply to every row type.
+        /// Evaluates to 7 (DataRow, TitleRow and HeaderRow) so style calls apply to every row type.
         /// </summary>
-        private const int AllRowTypes = 3 | 1 | 2 | 4;
+        private const int AllRowTypes = (int)(RowType.DataRow | RowType.TitleRow | RowType.HeaderRow);
         /// <summary>
         /// Row limit for one A4 table. The checks in DrawSheets keep each header and node block
         /// from running past it.
@@ -271,12 +271,12 @@ namespace PlusPlusPlugin
             table.Position = new Point3d(0, maxPoint.Y - minPoint.Y, 0);
 
             // Add columns for rendered data
-            table.InsertColumns(0, 30, 1);
-            table.InsertColumns(1, 30, 1);
-            table.InsertColumns(2, 30, 1);
-            table.InsertColumns(3, 36, 1);
-            table.InsertColumns(4, 36, 1);
-            table.InsertColumns(5, 36, 1);
+            table.InsertColumns(LocationColumn, 30, 1);
+            table.InsertColumns(NodeTypeColumn, 30, 1);
+            table.InsertColumns(DataNameColumn, 30, 1);
+            table.InsertColumns(DataValueColumn, 36, 1);
+            table.InsertColumns(PhaseColumn, 36, 1);
+            table.InsertColumns(SerialColumn, 36, 1);
 
             rowCounter = 1;
 
@@ -332,7 +332,7 @@ namespace PlusPlusPlugin
 
             rowCounter += (firstRow) ? 7 : 8; // Used to get most cells in the middle of range of rows to merge.
 
-            table.Cells[rowCounter - 8, 0].TextString = string.Format("Pole {0}", pole.ID);
+            table.Cells[rowCounter - 8, LocationColumn].TextString = string.Format("Pole {0}", pole.ID);
 
             // Write the Node data.
             if (node is RagNode)
@@ -361,73 +361,73 @@ namespace PlusPlusPlugin
             table.MergeCells(CellRange.Create(table, rowCounter - 5, 0, rowCounter - 1, 1));
 
             // Write the node phase.
-            table.Cells[rowCounter - 7, 4].TextString = node.Phase;
+            table.Cells[rowCounter - 7, PhaseColumn].TextString = node.Phase;
             // 9 is three times NodeSheetTextHeight, for a phase cell that spans 7 rows.
-            table.Cells[rowCounter - 7, 4].TextHeight = 9; // Currently fixed size based on table style sizes for 3.
-            table.Cells[rowCounter - 7, 4].Alignment = CellAlignment.MiddleCenter;
-            table.MergeCells(CellRange.Create(table, rowCounter - 7, 4, rowCounter - 1, 4));
+            table.Cells[rowCounter - 7, PhaseColumn].TextHeight = 9; // Currently fixed size based on table style sizes for 3.
+            table.Cells[rowCounter - 7, PhaseColumn].Alignment = CellAlignment.MiddleCenter;
+            table.MergeCells(CellRange.Create(table, rowCounter - 7, PhaseColumn, rowCounter - 1, PhaseColumn));
 
             // Write the node serial number.
-            table.Cells[rowCounter - 8, 5].TextString = "Serial:";
+            table.Cells[rowCounter - 8, SerialColumn].TextString = "Serial:";
             // This sets the whole column, so it is reapplied on every node.
-            table.Columns[5].Alignment = CellAlignment.TopLeft;
+            table.Columns[SerialColumn].Alignment = CellAlignment.TopLeft;
             // The serial area leaves the top row for its label and merges the remaining seven
             // rows.
-            table.MergeCells(CellRange.Create(table, rowCounter - 7, 5, rowCounter - 1, 5));
+            table.MergeCells(CellRange.Create(table, rowCounter - 7, SerialColumn, rowCounter - 1, SerialColumn));
         }
 
         private void WriteRagNodeData(Table table, RagNode ragNode)
         {
-            table.Cells[rowCounter - 8, 1].TextString = "RAG Node";
-            table.Cells[rowCounter - 8, 4].TextString = "RAG Phase:";
-            table.Cells[rowCounter - 8, 2].TextString = "G2 Phase";
-            table.Cells[rowCounter - 8, 3].TextString = ragNode.Phase4thOutput;
+            table.Cells[rowCounter - 8, NodeTypeColumn].TextString = "RAG Node";
+            table.Cells[rowCounter - 8, PhaseColumn].TextString = "RAG Phase:";
+            table.Cells[rowCounter - 8, DataNameColumn].TextString = "G2 Phase";
+            table.Cells[rowCounter - 8, DataValueColumn].TextString = ragNode.Phase4thOutput;
 
-            table.Cells[rowCounter - 7, 2].TextString = "Reg Sign 1";
+            table.Cells[rowCounter - 7, DataNameColumn].TextString = "Reg Sign 1";
             // BoxSigns must hold at least two entries. A null entry is left blank.
-            table.Cells[rowCounter - 7, 3].TextString = ragNode.BoxSigns[0] == null ? string.Empty : ragNode.BoxSigns[0].Name;
+            table.Cells[rowCounter - 7, DataValueColumn].TextString = ragNode.BoxSigns[0] == null ? string.Empty : ragNode.BoxSigns[0].Name;
 
-            table.Cells[rowCounter - 6, 2].TextString = "Reg Sign 2";
-            table.Cells[rowCounter - 6, 3].TextString = ragNode.BoxSigns[1] == null ? string.Empty : ragNode.BoxSigns[1].Name;
+            table.Cells[rowCounter - 6, DataNameColumn].TextString = "Reg Sign 2";
+            table.Cells[rowCounter - 6, DataValueColumn].TextString = ragNode.BoxSigns[1] == null ? string.Empty : ragNode.BoxSigns[1].Name;
 
-            table.Cells[rowCounter - 5, 2].TextString = "Input 1";
-            table.Cells[rowCounter - 5, 3].TextString = ragNode.DetectorInputName1;
+            table.Cells[rowCounter - 5, DataNameColumn].TextString = "Input 1";
+            table.Cells[rowCounter - 5, DataValueColumn].TextString = ragNode.DetectorInputName1;
 
-            table.Cells[rowCounter - 4, 2].TextString = "Input 2";
-            table.Cells[rowCounter - 4, 3].TextString = ragNode.DetectorInputName2;
+            table.Cells[rowCounter - 4, DataNameColumn].TextString = "Input 2";
+            table.Cells[rowCounter - 4, DataValueColumn].TextString = ragNode.DetectorInputName2;
 
-            table.Cells[rowCounter - 3, 2].TextString = "Input 3";
-            table.Cells[rowCounter - 3, 3].TextString = ragNode.DetectorInputName3;
+            table.Cells[rowCounter - 3, DataNameColumn].TextString = "Input 3";
+            table.Cells[rowCounter - 3, DataValueColumn].TextString = ragNode.DetectorInputName3;
 
-            table.Cells[rowCounter - 2, 2].TextString = "Input 4";
-            table.Cells[rowCounter - 2, 3].TextString = ragNode.DetectorInputName4;
+            table.Cells[rowCounter - 2, DataNameColumn].TextString = "Input 4";
+            table.Cells[rowCounter - 2, DataValueColumn].TextString = ragNode.DetectorInputName4;
 
             if (ragNode.SolarCell == SolarCellState.Fitted)
             {
-                table.Cells[rowCounter - 1, 2].TextString = "Solar Cell";
-                table.Cells[rowCounter - 1, 3].TextString = ragNode.SolarCell.ToString();
+                table.Cells[rowCounter - 1, DataNameColumn].TextString = "Solar Cell";
+                table.Cells[rowCounter - 1, DataValueColumn].TextString = ragNode.SolarCell.ToString();
             }
         }
 
         private void WriteWaitPduNodeData(Table table, WaitPduNode waitPduNode)
         {
-            table.Cells[rowCounter - 8, 1].TextString = "Wait/PDU Node";
-            table.Cells[rowCounter - 8, 4].TextString = "Wait/Demand Phase:";
-            table.Cells[rowCounter - 8, 2].TextString = "Push Button";
-            table.Cells[rowCounter - 8, 3].TextString = waitPduNode.PduDetectorName;
-            table.Cells[rowCounter - 7, 2].TextString = "Audible";
-            table.Cells[rowCounter - 7, 3].TextString = waitPduNode.AudibleOption.ToString();
-            table.Cells[rowCounter - 6, 2].TextString = "Tactile";
-            table.Cells[rowCounter - 6, 3].TextString = waitPduNode.TactileRequired.ToString();
+            table.Cells[rowCounter - 8, NodeTypeColumn].TextString = "Wait/PDU Node";
+            table.Cells[rowCounter - 8, PhaseColumn].TextString = "Wait/Demand Phase:";
+            table.Cells[rowCounter - 8, DataNameColumn].TextString = "Push Button";
+            table.Cells[rowCounter - 8, DataValueColumn].TextString = waitPduNode.PduDetectorName;
+            table.Cells[rowCounter - 7, DataNameColumn].TextString = "Audible";
+            table.Cells[rowCounter - 7, DataValueColumn].TextString = waitPduNode.AudibleOption.ToString();
+            table.Cells[rowCounter - 6, DataNameColumn].TextString = "Tactile";
+            table.Cells[rowCounter - 6, DataValueColumn].TextString = waitPduNode.TactileRequired.ToString();
         }
 
         private void WriteNearsideNodeData(Table table, NearsideNode nearsideNode)
         {
-            table.Cells[rowCounter - 8, 1].TextString = "Nearside Node:";
-            table.Cells[rowCounter - 8, 4].TextString = "Rm/Gm Phase";
+            table.Cells[rowCounter - 8, NodeTypeColumn].TextString = "Nearside Node:";
+            table.Cells[rowCounter - 8, PhaseColumn].TextString = "Rm/Gm Phase";
 
-            table.Cells[rowCounter - 6, 2].TextString = "Type";
-            table.Cells[rowCounter - 6, 3].TextString = nearsideNode.NearsideEquipment.SubType;
+            table.Cells[rowCounter - 6, DataNameColumn].TextString = "Type";
+            table.Cells[rowCounter - 6, DataValueColumn].TextString = nearsideNode.NearsideEquipment.SubType;
         }
     }
 }

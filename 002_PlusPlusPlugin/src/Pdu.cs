@@ -30,15 +30,15 @@ namespace PlusPlusPlugin
 
             // Only the first part entry with ProductRef "wait-80F" is adjusted. Without one, the
             // part numbers stay unchanged.
-            var waitType = PartNumbers.FirstOrDefault(pn => pn.ProductRef.Equals("wait-80F"));
+            var pduPartEntry = PartNumbers.FirstOrDefault(pn => pn.ProductRef.Equals("wait-80F"));
 
-            if (waitType != null)
+            if (pduPartEntry != null)
             {
                 // The 'Y' placeholder becomes the button type's numeric value. For example, a
                 // value of 2 gives "2" here and the modifier key "PDB002". The description must
                 // hold a {0} slot.
-                waitType.PartNumber = waitType.PartNumber.Replace("Y", ((int)buttonType).ToString());
-                waitType.PartDescription = string.Format(waitType.PartDescription, ProductReader.Instance.GetDescriptionModifier(string.Format("PDB00{0}", (int)buttonType)));
+                pduPartEntry.PartNumber = pduPartEntry.PartNumber.Replace("Y", ((int)buttonType).ToString());
+                pduPartEntry.PartDescription = string.Format(pduPartEntry.PartDescription, ProductReader.Instance.GetDescriptionModifier(string.Format("PDB00{0}", (int)buttonType)));
             }
 
             logger.Debug("Created Pdu object as type: {0}, with button type: {1}.", PduButtonEntityType, buttonType.ToString());

@@ -920,10 +920,10 @@ namespace PlusPlusPlugin
 
             PartEntry ret;
 
-            Products.Cable equipment = this.productList.cables.cable.Where(c => c.entityType == cableType).FirstOrDefault();
-            if (equipment != null)
+            Products.Cable cable = this.productList.cables.cable.Where(c => c.entityType == cableType).FirstOrDefault();
+            if (cable != null)
             {
-                ret = new PartEntry(equipment.productRef, equipment.partNumber, GetPartNumberDescription(equipment.partNumber));
+                ret = new PartEntry(cable.productRef, cable.partNumber, GetPartNumberDescription(cable.partNumber));
             }
             else
             {

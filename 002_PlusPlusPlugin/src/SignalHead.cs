@@ -39,9 +39,9 @@ namespace PlusPlusPlugin
 
             if (!string.IsNullOrEmpty(this.llcsBoxSignType))
             {
-                var partNumber = PartNumbers.Where(pn => pn.ProductRef.StartsWith("signalHead-77A")).FirstOrDefault();
+                var llcsPartEntry = PartNumbers.Where(pn => pn.ProductRef.StartsWith("signalHead-77A")).FirstOrDefault();
 
-                if (partNumber != null)
+                if (llcsPartEntry != null)
                 {
                     // Y and Z in the part number carry the sign codes. For example, "AO" turns Y
                     // into 1 and Z into 2. Any other value leaves the part number and description
@@ -49,34 +49,34 @@ namespace PlusPlusPlugin
                     switch (this.llcsBoxSignType)
                     {
                         case "AO":
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Y", "1");
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Z", "2");
-                            partNumber.PartDescription = string.Format(partNumber.PartDescription, " + Ahead Only (4 aspect)");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Y", "1");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Z", "2");
+                            llcsPartEntry.PartDescription = string.Format(llcsPartEntry.PartDescription, " + Ahead Only (4 aspect)");
                             break;
                         case "RO":
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Y", "1");
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Z", "3");
-                            partNumber.PartDescription = string.Format(partNumber.PartDescription, " + Right Only (4 aspect)");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Y", "1");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Z", "3");
+                            llcsPartEntry.PartDescription = string.Format(llcsPartEntry.PartDescription, " + Right Only (4 aspect)");
                             break;
                         case "LO":
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Y", "1");
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Z", "4");
-                            partNumber.PartDescription = string.Format(partNumber.PartDescription, " + Left Only (4 aspect)");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Y", "1");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Z", "4");
+                            llcsPartEntry.PartDescription = string.Format(llcsPartEntry.PartDescription, " + Left Only (4 aspect)");
                             break;
                         case "NRT":
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Y", "1");
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Z", "5");
-                            partNumber.PartDescription = string.Format(partNumber.PartDescription, " + No Right Turn (4 aspect)");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Y", "1");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Z", "5");
+                            llcsPartEntry.PartDescription = string.Format(llcsPartEntry.PartDescription, " + No Right Turn (4 aspect)");
                             break;
                         case "NLT":
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Y", "1");
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Z", "6");
-                            partNumber.PartDescription = string.Format(partNumber.PartDescription, " + No Left Turn (4 aspect)");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Y", "1");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Z", "6");
+                            llcsPartEntry.PartDescription = string.Format(llcsPartEntry.PartDescription, " + No Left Turn (4 aspect)");
                             break;
                         case "N/A":
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Y", "0");
-                            partNumber.PartNumber = partNumber.PartNumber.Replace("Z", "1");
-                            partNumber.PartDescription = string.Format(partNumber.PartDescription, "(3 aspect)");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Y", "0");
+                            llcsPartEntry.PartNumber = llcsPartEntry.PartNumber.Replace("Z", "1");
+                            llcsPartEntry.PartDescription = string.Format(llcsPartEntry.PartDescription, "(3 aspect)");
                             break;
                     }
                 }
@@ -187,7 +187,7 @@ namespace PlusPlusPlugin
                 // not added.
                 if (this.llcsBoxSignType == "AO" || this.llcsBoxSignType == "RO" || this.llcsBoxSignType == "LO" || this.llcsBoxSignType == "NRT" || this.llcsBoxSignType == "NLT")
                 {
-                    return ProductReader.Instance.GetEquipmentPower("077A") + 3; // 77A + 3W
+                    return ProductReader.Instance.GetEquipmentPower("077A") + ProductReader.LLCS3To4AspectPowerDifference; // 77A + 3W
                 }
                 else
                 {

@@ -291,14 +291,14 @@ namespace PlusPlusPlugin
         {
             // Each byte becomes two lower-case hex digits, so 32 SHA-256 bytes give a 64-character
             // string.
-            var Result = new StringBuilder(bytes.Length * 2);
+            var hex = new StringBuilder(bytes.Length * 2);
 
             for (int i = 0; i < bytes.Length; i++)
             {
-                Result.Append(bytes[i].ToString("x2"));
+                hex.Append(bytes[i].ToString("x2"));
             }
 
-            return Result.ToString();
+            return hex.ToString();
         }
 
         private void CreateAsDesignedXmlFile(XmlWriter writer)
@@ -410,7 +410,7 @@ namespace PlusPlusPlugin
             else if (equipment is Nearside)
             {
                 Nearside nearside = equipment as Nearside;
-                CreateNode(writer, cabinetID, cicID, armID, pole, equipment, ((Nearside)equipment).NearsideNode);
+                CreateNode(writer, cabinetID, cicID, armID, pole, equipment, nearside.NearsideNode);
 
                 // WaitPduNodeRequired wins over PduRequired. If neither is set, only the nearside
                 // node is written. When the required object is missing, the error is logged and no
@@ -799,7 +799,7 @@ namespace PlusPlusPlugin
                 }
 
                 // A SolarCell value of zero writes "fitted"; any other value writes "not_fitted".
-                if (ragNode.SolarCell == 0)
+                if (ragNode.SolarCell == SolarCellState.Fitted)
                 {
                     writer.WriteElementString("solarCell", "fitted");
                 }

@@ -30,15 +30,15 @@ namespace PlusPlusPlugin
             // value, so the Mech initializer does not survive an unparseable BUTTON_TYPE.
             Enum.TryParse(KSProperties.GetProperty<string>(waitEntity, KSProperties.ButtonType), out buttonType);
 
-            var partNumber = PartNumbers.Where(pn => pn.ProductRef.StartsWith("wait")).FirstOrDefault();
+            var waitPartEntry = PartNumbers.Where(pn => pn.ProductRef.StartsWith("wait")).FirstOrDefault();
 
-            if (partNumber != null)
+            if (waitPartEntry != null)
             {
                 // This parses by name, so every ButtonType name must also exist in
                 // WaitYTypeVariant or it throws ArgumentException.
                 var buttonTypeVariant = (WaitYTypeVariant)Enum.Parse(typeof(WaitYTypeVariant), this.buttonType.ToString());
                 // Every "Y" in the part number becomes the variant's integer value.
-                partNumber.PartNumber = partNumber.PartNumber.Replace("Y", ((int)buttonTypeVariant).ToString());
+                waitPartEntry.PartNumber = waitPartEntry.PartNumber.Replace("Y", ((int)buttonTypeVariant).ToString());
 
                 string descriptionModifier;
                 string engDescriptionModifier = string.Empty;
@@ -56,7 +56,7 @@ namespace PlusPlusPlugin
 
                 // The description is a format string: {0} takes the main modifier and {1} the
                 // bracketed one.
-                partNumber.PartDescription = string.Format(partNumber.PartDescription, descriptionModifier, engDescriptionModifier);
+                waitPartEntry.PartDescription = string.Format(waitPartEntry.PartDescription, descriptionModifier, engDescriptionModifier);
             }
             else
             {
