@@ -173,9 +173,8 @@ namespace PlusPlusPlugin
                 if (cabinet != null)
                 {
                     // Select output directory for site build files
-                    var dialog = new CommonOpenFileDialog() { IsFolderPicker = true };
-                    dialog.InitialDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-                    CommonOpenFileDialog buildOutputDialog = dialog;
+                    var buildOutputDialog = new CommonOpenFileDialog() { IsFolderPicker = true };
+                    buildOutputDialog.InitialDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
 
                     var result = buildOutputDialog.ShowDialog();
                     // Cancelling the folder dialog skips every output, but the analysis in
@@ -595,11 +594,11 @@ namespace PlusPlusPlugin
 
                 //Get the selected object
 
-                long[] detectorHandles = new long[1] { res.ObjectId.Handle.Value };
+                long[] cabinetHandles = new long[1] { res.ObjectId.Handle.Value };
 
                 var interaction = new Interaction();
 
-                var selectedObject = interaction.GetAllFeatures(detectorHandles);
+                var selectedObject = interaction.GetAllFeatures(cabinetHandles);
                 if (selectedObject.Count() == 1 && selectedObject.ElementAt(0) is Controller && selectedObject.First().Alias == "P+ Controller")
                 {
                     try

@@ -367,7 +367,7 @@ namespace PlusPlusPlugin
                 }
                 else
                 {
-                    currentCableSymbol = new CableSymbol(Orientation.HORIZONTAL, 0.5, Direction.REVERSE);
+                    currentCableSymbol = new CableSymbol(Orientation.HORIZONTAL, CableSymbol.LineLength, Direction.REVERSE);
                     currentCableSymbol.Draw(db, tr, btr, ref drawingCursor, colour);
                     logger.Debug("Drawing cable symbol to pole {0}", currentConnectionPoint.ID);
                 }
@@ -407,7 +407,7 @@ namespace PlusPlusPlugin
             drawingCursor.AddYScaled(-0.25);
             // Every spur is measured again from this point 0.25 below the pole. Their spacing
             // comes from verticalLength only.
-            DrawingCursor MushroomCursor = drawingCursor;
+            DrawingCursor spurOriginCursor = drawingCursor;
 
             double verticalLength = 0.5;
             foreach (Spur spur in poleSymbol.Pole.Spurs)
@@ -424,9 +424,9 @@ namespace PlusPlusPlugin
                     // verticalLength is not reset between spurs, so a collision offset found for
                     // one spur also pushes all later spurs down.
                     GetYOffsetForCableRun(db, tr, btr, drawingCursor, ref verticalLength, lineLengthToLastPole);
-                    CableSymbol spuVertical1 = new CableSymbol(Orientation.VERTICAL, verticalLength, Direction.REVERSE);
+                    CableSymbol spurVertical = new CableSymbol(Orientation.VERTICAL, verticalLength, Direction.REVERSE);
 
-                    spuVertical1.Draw(db, tr, btr, ref drawingCursor, colour);
+                    spurVertical.Draw(db, tr, btr, ref drawingCursor, colour);
 
                     CableSymbol lastCable;
                     PoleSymbol lastPoleSymbol;
@@ -434,14 +434,14 @@ namespace PlusPlusPlugin
                     if (lastCable != null)
                     {
                         // The run's final leftward cable ends at the foot of the spur vertical.
-                        DrawingConstraintUtilities.Join(db, tr, btr, spuVertical1.Line, lastCable.Line, DrawingConstraintUtilities.Vertex.END, DrawingConstraintUtilities.Vertex.END);
+                        DrawingConstraintUtilities.Join(db, tr, btr, spurVertical.Line, lastCable.Line, DrawingConstraintUtilities.Vertex.END, DrawingConstraintUtilities.Vertex.END);
                         logger.Debug("Constraining spur cable run to spur vertical.");
                     }
 
                     // Each further spur starts at least 1.5 line lengths below the previous one.
                     verticalLength += LineSymbol.LINE_LENGTH * 1.5;
-                    drawingCursor = MushroomCursor;
-                    poleSymbol.ConstrainToStartOfCable(db, tr, btr, spuVertical1);
+                    drawingCursor = spurOriginCursor;
+                    poleSymbol.ConstrainToStartOfCable(db, tr, btr, spurVertical);
                     logger.Debug("Constraining spur {0} of {1} pole {2}.", poleCounter++, poleCount, poleSymbol.Pole.ID);
                 }
             }
@@ -477,10 +477,10 @@ namespace PlusPlusPlugin
                 movingCursor.AddYScaled(-verticalLength);
                 // The box spans the run plus 1.25 units. For example, a run of 3.5 gives 4.75
                 // units, centred vertically on the run's level.
-                double newX = lengthToLastPole + 1.25;
+                double searchBoxWidth = lengthToLastPole + 1.25;
                 double tlX = movingCursor.X;
                 double tlY = movingCursor.Y + movingCursor.ScaleLength(LineSymbol.LINE_LENGTH / 2);
-                double brX = movingCursor.X + movingCursor.ScaleLength(newX);
+                double brX = movingCursor.X + movingCursor.ScaleLength(searchBoxWidth);
                 double brY = movingCursor.Y - movingCursor.ScaleLength(LineSymbol.LINE_LENGTH / 2);
 
 
@@ -494,18 +494,18 @@ namespace PlusPlusPlugin
                     {
                         // A circle is treated as a square 0.5 units wide around its centre,
                         // whatever its radius.
-                        double topLeftPointX = circle.Center.X - movingCursor.ScaleLength(0.25);
-                        double topLeftPointY = circle.Center.Y + movingCursor.ScaleLength(0.25);
-                        double topRightPointX = circle.Center.X + movingCursor.ScaleLength(0.25);
-                        double topRightPointY = circle.Center.Y - movingCursor.ScaleLength(0.25);
-                        Point3d tl = new Point3d(topLeftPointX, topLeftPointY, 0);
-                        Point3d tr2 = new Point3d(topRightPointX, topLeftPointY, 0);
-                        Point3d bl = new Point3d(topLeftPointX, topRightPointY, 0);
-                        Point3d br = new Point3d(topRightPointX, topRightPointY, 0);
+                        double leftX = circle.Center.X - movingCursor.ScaleLength(0.25);
+                        double topY = circle.Center.Y + movingCursor.ScaleLength(0.25);
+                        double rightX = circle.Center.X + movingCursor.ScaleLength(0.25);
+                        double bottomY = circle.Center.Y - movingCursor.ScaleLength(0.25);
+                        Point3d tl = new Point3d(leftX, topY, 0);
+                        Point3d topRight = new Point3d(rightX, topY, 0);
+                        Point3d bl = new Point3d(leftX, bottomY, 0);
+                        Point3d br = new Point3d(rightX, bottomY, 0);
                         // A hit needs one corner of that square to lie inside or on the edge of
                         // the box.
                         if ((tl.X >= topLeft.X) && (tl.Y <= topLeft.Y) && (tl.X <= bottomRight.X) && (tl.Y >= bottomRight.Y) ||
-                             (tr2.X >= topLeft.X) && (tr2.Y <= topLeft.Y) && (tr2.X <= bottomRight.X) && (tr2.Y >= bottomRight.Y) ||
+                             (topRight.X >= topLeft.X) && (topRight.Y <= topLeft.Y) && (topRight.X <= bottomRight.X) && (topRight.Y >= bottomRight.Y) ||
                              (bl.X >= topLeft.X) && (bl.Y <= topLeft.Y) && (bl.X <= bottomRight.X) && (bl.Y >= bottomRight.Y) ||
                             (br.X >= topLeft.X) && (br.Y <= topLeft.Y) && (br.X <= bottomRight.X) && (br.Y >= bottomRight.Y))
                         {

@@ -357,22 +357,21 @@ namespace PlusPlusPlugin
                 return FullSubentityPath.Null;
             }
 
-            AssocPersSubentityIdPE subEntId = (AssocPersSubentityIdPE)RXObject.Create(pSubEntIdPE, false);
-            if (subEntId == null)
+            AssocPersSubentityIdPE subEntIdPE = (AssocPersSubentityIdPE)RXObject.Create(pSubEntIdPE, false);
+            if (subEntIdPE == null)
             {
                 ed.WriteMessage("\nCannot get subEntityIdPe");
                 return FullSubentityPath.Null;
             }
 
-            SubentityId[] subEntIds = subEntId.GetAllSubentities(entity, subEntityType);
+            SubentityId[] subEntIds = subEntIdPE.GetAllSubentities(entity, subEntityType);
             if (subEntIds.Length == 0)
             {
                 ed.WriteMessage("\nCannot get subEntityIds");
                 return FullSubentityPath.Null;
             }
 
-            FullSubentityPath subEntPath = new FullSubentityPath(new ObjectId[] { entity.ObjectId }, subEntIds[0]);
-            return subEntPath;
+            return new FullSubentityPath(new ObjectId[] { entity.ObjectId }, subEntIds[0]);
         }
 
         /// <summary>
@@ -384,44 +383,44 @@ namespace PlusPlusPlugin
         {
             Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
 
-            IntPtr pLine1SubEntIdPE = line.QueryX(RXObject.GetClass(typeof(AssocPersSubentityIdPE)));
-            if (pLine1SubEntIdPE == IntPtr.Zero)
+            IntPtr pLineSubEntIdPE = line.QueryX(RXObject.GetClass(typeof(AssocPersSubentityIdPE)));
+            if (pLineSubEntIdPE == IntPtr.Zero)
             {
                 ed.WriteMessage("\nCannot get pLineSubEntIdPE");
                 return;
             }
 
-            AssocPersSubentityIdPE lineSubEntId = (AssocPersSubentityIdPE)RXObject.Create(pLine1SubEntIdPE, false);
-            if (lineSubEntId == null)
+            AssocPersSubentityIdPE lineSubEntIdPE = (AssocPersSubentityIdPE)RXObject.Create(pLineSubEntIdPE, false);
+            if (lineSubEntIdPE == null)
             {
                 ed.WriteMessage("\nCannot get lineSubEntIdPE");
                 return;
             }
 
-            SubentityId[] lineSubEntIds = lineSubEntId.GetAllSubentities(line, SubentityType.Edge);
+            SubentityId[] lineSubEntIds = lineSubEntIdPE.GetAllSubentities(line, SubentityType.Edge);
 
-            SubentityId subEntId = SubentityId.Null;
-            SubentityId edgeVertex = SubentityId.Null;
+            SubentityId startVertex = SubentityId.Null;
+            SubentityId endVertex = SubentityId.Null;
             SubentityId[] vertices = null;
 
             // Reports the edge's start vertex, its end vertex and an array of any further
             // vertices.
-            lineSubEntId.GetEdgeVertexSubentities(line, lineSubEntIds[0], ref subEntId, ref edgeVertex, ref vertices);
+            lineSubEntIdPE.GetEdgeVertexSubentities(line, lineSubEntIds[0], ref startVertex, ref endVertex, ref vertices);
             lineSubEntEdgePath = new FullSubentityPath(new ObjectId[] { line.ObjectId }, lineSubEntIds[0]);
 
-            SubentityId id = subEntId;
+            SubentityId id = startVertex;
 
             switch (vertex)
             {
                 case Vertex.START:
-                    id = subEntId;
+                    id = startVertex;
                     break;
                 // MIDDLE takes the first of the further vertices reported for the edge.
                 case Vertex.MIDDLE:
                     id = vertices[0];
                     break;
                 case Vertex.END:
-                    id = edgeVertex;
+                    id = endVertex;
                     break;
                 // An unlisted value keeps the start vertex chosen above.
                 default:

@@ -23,17 +23,17 @@ namespace PlusPlusPlugin
         /// </summary>
         public static int GetCableVertexOfFeature(this Polyline cable, Feature feature)
         {
-            var vertx = -1;
+            var vertexIndex = -1;
             for (var i = 0; i < cable.Vertices.Length; i++)
             {
                 if (Utility.LogicallyEqual(feature.BasePoint.Value, cable.Vertices[i]))
                 {
-                    vertx = i;
+                    vertexIndex = i;
                     break;
                 }
             }
 
-            return vertx;
+            return vertexIndex;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace SignalsInteractionDemo
 {
     public static class Commands
     {
-        private static readonly string[] CommandsValue = {
+        private static readonly string[] CommandNames = {
                 "TestEnumerateAll",
                 "TestEnumerateSelected",
                 "TestDistanceTo",
@@ -65,7 +65,7 @@ namespace SignalsInteractionDemo
             {
                 doc.Editor.WriteMessage("\nUse the following commands to test Framework.Interactivity:");
 
-                foreach (var command in CommandsValue)
+                foreach (var command in CommandNames)
                 {
                     doc.Editor.WriteMessage($"\n{command}");
                 }
@@ -285,29 +285,29 @@ namespace SignalsInteractionDemo
             {
                 var features = new Interaction().GetAllFeatures(selectionResult.Value.GetObjectIds().Select(objectId => objectId.Handle.Value));
 
-                Feature l_feature = null;
+                Feature previousFeature = null;
 
                 foreach (var feature in features)
                 {
-                    if (l_feature == null)
+                    if (previousFeature == null)
                     {
-                        l_feature = feature;
+                        previousFeature = feature;
 
                         continue;
                     }
                     else
                     {
-                        if (!(l_feature.HasPhysicalConnectionWithEquipment(feature)))
+                        if (!(previousFeature.HasPhysicalConnectionWithEquipment(feature)))
                         {
-                            l_feature.AddPhysicalConnectionWithEquipment(feature);
+                            previousFeature.AddPhysicalConnectionWithEquipment(feature);
 
-                            if (l_feature.HasPhysicalConnectionWithEquipment(feature))
+                            if (previousFeature.HasPhysicalConnectionWithEquipment(feature))
                             {
-                                doc.Editor.WriteMessage($"\n{l_feature.GetType().Name} {{ Id: '{l_feature.Id}' }} and {feature.GetType().Name} {{ Id: '{feature.Id}' }} are now physically connected");
+                                doc.Editor.WriteMessage($"\n{previousFeature.GetType().Name} {{ Id: '{previousFeature.Id}' }} and {feature.GetType().Name} {{ Id: '{feature.Id}' }} are now physically connected");
                             }
                         }
 
-                        l_feature = feature;
+                        previousFeature = feature;
 
                         doc.Editor.WriteMessage("\n");
                     }
